@@ -108,7 +108,7 @@ namespace ControllerDAL
                 strSql.AppendLine(" from t_BAS_MachineChannels t1 left join t_BAS_Buckets t2 on t1.BucketID=t2.id ");
                 // MachineID is quoted as a string here, while GetMachineChannels takes it as an
                 // int. A null MachineID gives MachineID='', which matches nothing.
-                strSql.AppendFormat(" where MachineID='{0}' and ChannelType={1} and ChannelNo={2}",MachineID == null ? null : MachineID.Replace("'", "''"),ChannelType,ChannelNo);
+                strSql.AppendFormat(" where t1.MachineID='{0}' and ChannelType={1} and ChannelNo={2}",MachineID == null ? null : MachineID.Replace("'", "''"),ChannelType,ChannelNo);
 
                 return dbo.ExecuteDataTable(strSql.ToString());
             }

@@ -108,7 +108,9 @@ namespace ControllerDAL
         public DataTable GetRubberBarcode(string MaterialNo)
         {
             StringBuilder sql = new StringBuilder();
-            return dbo.ExecuteDataTable(sql.ToString());
+            sql.AppendLine("  select [Barcode],[MaterialNo],[BeUsed],[ExpirationDate] from Tanks.[LineInventory].[dbo].[t_BAS_MaterialBarcode] ");
+            sql.AppendLine("  where [MaterialNo]=@MaterialNo ");
+            return dbo.ExecuteDataTable(sql.ToString(), new SqlParameter("@MaterialNo", MaterialNo));
         }
     }
 }

@@ -1,0 +1,38 @@
+using System;
+using System.Data.Common;
+using System.IO;
+using dbHelper;
+
+namespace Example
+{
+    /// <summary>
+    /// The host's part, done once before the libraries are called: register the SQL Server
+    /// provider (here the stand-in of stubs/), make the databases from 001_ControllerDAL/sql in a
+    /// data folder and set the connection strings.
+    /// </summary>
+    public static class Host
+    {
+        public static string SqlFolder = Path.Combine(AppContext.BaseDirectory, "sql");
+
+        public static string ConnectionString(string folder, string database)
+        {
+            return "Data Source=" + folder + ";Initial Catalog=" + database;
+        }
+
+        /// <summary>Makes an empty data folder with the databases and points DB and DBLocal at AMMWS.</summary>
+        public static void Setup(string folder)
+        {
+            SqlServerStandIn.SqlServerFactory.Register();
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+            DB.DefaultConnectionString = ConnectionString(folder, "master");
+            DB master = new DB();
+            foreach (string script in Directory.GetFiles(SqlFolder, "*.sql"))
+            {
+                master.ExecuteNonQuery(File.ReadAllText(script));
+            }
+            DB.DefaultConnectionString = ConnectionString(folder, "AMMWS");
+            DBLocal.DefaultConnectionString = ConnectionString(folder, "AMMWS");
+        }
+    }
+}

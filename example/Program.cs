@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using ControllerDAL;
+using ControllerModel;
+using dbHelper;
+
+namespace Example
+{
+    /// <summary>
+    /// Starts one part of the controller as its host program would:
+    ///   dotnet run --project example -- dal
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string part = args.Length > 0 ? args[0] : "";
+            string folder = Path.Combine(Path.GetTempPath(), "controller-example");
+            switch (part)
+            {
+                case "dal":
+                    Host.Setup(folder);
+                    Dal();
+                    return 0;
+                default:
+                    Console.WriteLine("usage: dotnet run --project example -- dal");
+                    return 1;
+            }
+        }
+
+        private static void Print(string title, DataTable table)
+        {
+            Console.WriteLine(title);
+            foreach (DataRow row in table.Rows)
+            {
+                List<string> cells = new List<string>();
+                foreach (DataColumn c in table.Columns) cells.Add(c.ColumnName + "=" + row[c]);
+                Console.WriteLine("  " + string.Join(", ", cells));
+            }
+        }
+
+        /// <summary>Part 001: base data, barcodes, alarms and a mixer process on data inserted here.</summary>
+        private static void Dal()
+        {
+            DB db = new DB();
+            db.ExecuteNonQuery(@"insert into t_BAS_Buckets(Corp,MachineID,MachineCode,BucketGroup,BucketNo,PartNo,MaterialNo,AreaNo,PlcBucketNo) values('C1',7,'MX7','G1','3','P-100','M1',2,5)
+insert into t_BAS_Parts(PartNo,PartName) values('P-100','Carbon black')
+insert into t_BAS_MachineChannels(MachineID,ChannelType,ChannelNo,IsEnabled,BucketID,BucketChannel,SharedPipeline) values(7,1,3,1,1,2,0)
+insert into t_BAS_BucketStock(BucketNo,SignedQty,Validflag) values(3,2.5,1)
+insert into t_MFG_Formula(GUID,FormulaName,P,I,D,MinRotatingSpeed,MaxRotatingSpeed) values('F1','Tread compound',1,0.5,0,20,60)
+insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,FinishBatchNum,OrderState) values('WO1','TR-01','F1',1,5,2,1)
+insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('12','ADD','加料','W12')
+insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('3','TIME','时间','W3')
+insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,ClosingConditionID,MixingTime,MixingTemp,RotateSpeed,Pressure) values('WO1',1,1,'ADD',1,2,30,110,40,6.5)
+insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,ClosingConditionID,MixingTime,MixingTemp,RotateSpeed,Pressure) values('WO1',2,2,'ADD',1,2,45,125,35,6.5)");
+            db.ExecuteNonQuery("insert into Tanks.[LineInventory].[dbo].[t_BAS_MaterialBarcode](Barcode,MaterialNo,BeUsed,ExpirationDate) values('B-0001','M1',0,@exp)",
+                new System.Data.SqlClient.SqlParameter("@exp", DateTime.Now.AddDays(30)));
+
+            MaterialAndBucket buckets = new MaterialAndBucket();
+            Print("GetMaterialBuckets:", buckets.GetMaterialBuckets().Tables[0]);
+            Print("GetBucketsQty (g):", buckets.GetBucketsQty().Tables[0]);
+            Print("GetBucketNoForManualMode(7,1,3):", buckets.GetBucketNoForManualMode("7", 1, 3));
+
+            MaterialBarcode barcodes = new MaterialBarcode();
+            string[] checks = { "Y", "Y", "N", "Y" };
+            Console.WriteLine("CheckRubberScaleBarcode(B-0001): " + barcodes.CheckRubberScaleBarcode("B-0001", "M1", checks));
+            Console.WriteLine("UpdateRubberScaleBarcode(B-0001): " + barcodes.UpdateRubberScaleBarcode("B-0001", "M1"));
+            Console.WriteLine("CheckRubberScaleBarcode(B-0001) after use: " + barcodes.CheckRubberScaleBarcode("B-0001", "M1", checks));
+
+            new SysAlarmLog().AddAlarmLog(new SysAlarmModel { AlarmGroup = "Mixer", AlarmCode = "W1538", AlarmNote = "door open", MachineID = "7", WorkOrderNo = "WO1", Batch = 3 });
+            Print("t_SYS_AlarmLog:", db.ExecuteDataTable("select AlarmGroup,AlarmCode,MachineID,WorkOrderNo,Batch from t_SYS_AlarmLog"));
+
+            WorkOrderProcess process = new WorkOrderProcess();
+            Print("GetWorkOrderMixerProcess(running order):", process.GetWorkOrderMixerProcess("").Tables[0]);
+
+            D_Common common = new D_Common();
+            Console.WriteLine("CreateProcessDataBase(" + process.DbName + "): " + common.CreateProcessDataBase(process.DbName));
+            process.AddProcessDataCollection(new List<ProcessDataCollectionModel> {
+                new ProcessDataCollectionModel { WorkOrderNo = "WO1", MachineID = 1, Batch = 3, ProcessType = 12, MachineType = 1, AttributeID = "Temp", AttributeName = "温度", AttributeValue = "85.5", StrCreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") } });
+            Print("Collected in " + process.DbName + ":", db.ExecuteDataTable("select WorkOrderNo,Batch,AttributeID,AttributeValue,IsUpload from " + process.DbName + ".dbo.t_MFG_ProcessDataCollection"));
+        }
+    }
+}
