@@ -210,7 +210,8 @@ namespace SqlServerStandIn
                 List<object[]> raw = new List<object[]>();
                 while (r.Read())
                 {
-                    if (raw.Count == 0) for (int i = 0; i < n; i++) decl[i] = r.GetDataTypeName(i);
+                    // Without a declared type SQLite names the storage class (upper case) instead.
+                    if (raw.Count == 0) for (int i = 0; i < n; i++) decl[i] = Storage.Contains(r.GetDataTypeName(i)) ? null : r.GetDataTypeName(i);
                     object[] row = new object[n];
                     r.GetValues(row);
                     raw.Add(row);
@@ -255,6 +256,8 @@ namespace SqlServerStandIn
             }
             return null;
         }
+
+        private static readonly string[] Storage = { "INTEGER", "REAL", "TEXT", "BLOB" };
 
         private static Type StorageType(List<object[]> rows, int i)
         {
