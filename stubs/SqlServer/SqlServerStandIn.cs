@@ -73,7 +73,7 @@ namespace SqlServerStandIn
         public override void Open()
         {
             Directory.CreateDirectory(folder);
-            Sqlite = new SqliteConnection("Data Source=:memory:");
+            Sqlite = new SqliteConnection("Data Source=:memory:;Pooling=False");
             Sqlite.Open();
             SqlFunctions.Register(Sqlite);
             state = ConnectionState.Open;
@@ -112,7 +112,7 @@ namespace SqlServerStandIn
         internal void CreateDatabase(string name)
         {
             if (DatabaseFile(name) != null) throw new StandInSqlException("Database '" + name + "' already exists.");
-            using (SqliteConnection c = new SqliteConnection("Data Source=" + Path.Combine(folder, name + ".sqlite")))
+            using (SqliteConnection c = new SqliteConnection("Data Source=" + Path.Combine(folder, name + ".sqlite") + ";Pooling=False"))
             {
                 c.Open();
                 using (SqliteCommand cmd = c.CreateCommand())
@@ -121,7 +121,6 @@ namespace SqlServerStandIn
                     cmd.ExecuteNonQuery();
                 }
             }
-            SqliteConnection.ClearAllPools();
         }
 
         /// <summary>Attaches a database under its own name and returns that name quoted.</summary>
