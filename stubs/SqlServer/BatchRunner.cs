@@ -127,7 +127,8 @@ namespace SqlServerStandIn
             string db = name.DatabaseIdentifier != null ? name.DatabaseIdentifier.Value : conn.Database;
             if (table.Equals("sysdatabases", StringComparison.OrdinalIgnoreCase))
             {
-                return "(" + string.Join(" UNION ALL ", conn.DatabaseNames().Select(n => "SELECT '" + n.Replace("'", "''") + "' AS name")) + ")";
+                Bind("@__databases", System.Text.Json.JsonSerializer.Serialize(conn.DatabaseNames()));
+                return "(SELECT value AS name FROM json_each(@__databases))";
             }
             if (table.Equals("sysobjects", StringComparison.OrdinalIgnoreCase))
             {
@@ -135,6 +136,13 @@ namespace SqlServerStandIn
                     + conn.Attach(db) + ".sqlite_master)";
             }
             return conn.Attach(db) + "." + StandInConnection.Quote(table);
+        }
+
+        /// <summary>A value the stand-in's own SQL takes as a parameter at the next command.</summary>
+        private void Bind(string name, object value)
+        {
+            values[name] = value;
+            usedVariables.Add(name);
         }
 
         private SqliteCommand Command(string sql)
@@ -306,7 +314,8 @@ namespace SqlServerStandIn
             string db = table.Substring(0, table.LastIndexOf(".\"", StringComparison.Ordinal));
             string bare = StandInConnection.Quote(name.BaseIdentifier.Value);
             string copy = StandInConnection.Quote(name.BaseIdentifier.Value + "__stand_in");
-            string create = Scalar("SELECT sql FROM " + db + ".sqlite_master WHERE type = 'table' AND name = '" + name.BaseIdentifier.Value.Replace("'", "''") + "'") as string;
+            Bind("@__table", name.BaseIdentifier.Value);
+            string create = Scalar("SELECT sql FROM " + db + ".sqlite_master WHERE type = 'table' AND name = @__table") as string;
             if (create == null) throw new StandInSqlException("Cannot find the object \"" + name.BaseIdentifier.Value + "\".");
             string column = StandInConnection.Quote(d.Column.Value) + " ";
             string[] lines = create.Substring(create.IndexOf('(')).Split('\n');
