@@ -22,7 +22,7 @@ namespace dbHelper
         /// </summary>
         public static string DefaultConnectionString = ConfigurationManager.ConnectionStrings["AMMWS"]?.ConnectionString;
 
-        protected string connectionString;
+        private readonly string connectionString;
 
         public DB() : this(DefaultConnectionString)
         {
@@ -33,7 +33,7 @@ namespace dbHelper
             this.connectionString = connectionString;
         }
 
-        protected DbConnection CreateConnection()
+        private DbConnection CreateConnection()
         {
             DbConnection connection = DbProviderFactories.GetFactory(ProviderName).CreateConnection();
             connection.ConnectionString = connectionString;
