@@ -124,7 +124,6 @@ namespace SqlServerStandIn
         internal string TableSql(SchemaObjectName name)
         {
             string table = name.BaseIdentifier.Value;
-            string db = name.DatabaseIdentifier != null ? name.DatabaseIdentifier.Value : conn.Database;
             if (table.Equals("sysdatabases", StringComparison.OrdinalIgnoreCase))
             {
                 Bind("@__databases", System.Text.Json.JsonSerializer.Serialize(conn.DatabaseNames()));
@@ -133,9 +132,15 @@ namespace SqlServerStandIn
             if (table.Equals("sysobjects", StringComparison.OrdinalIgnoreCase))
             {
                 return "(SELECT name, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'K' END AS xtype FROM "
-                    + conn.Attach(db) + ".sqlite_master)";
+                    + DatabaseSql(name) + ".sqlite_master)";
             }
-            return conn.Attach(db) + "." + StandInConnection.Quote(table);
+            return DatabaseSql(name) + "." + StandInConnection.Quote(table);
+        }
+
+        /// <summary>The database a name lies in (the current one when it names none), attached and quoted.</summary>
+        private string DatabaseSql(SchemaObjectName name)
+        {
+            return conn.Attach(name.DatabaseIdentifier != null ? name.DatabaseIdentifier.Value : conn.Database);
         }
 
         /// <summary>A value the stand-in's own SQL takes as a parameter at the next command.</summary>
@@ -219,7 +224,11 @@ namespace SqlServerStandIn
                 while (r.Read())
                 {
                     // Without a declared type SQLite names the storage class (upper case) instead.
-                    if (raw.Count == 0) for (int i = 0; i < n; i++) decl[i] = Storage.Contains(r.GetDataTypeName(i)) ? null : r.GetDataTypeName(i);
+                    for (int i = 0; raw.Count == 0 && i < n; i++)
+                    {
+                        string name = r.GetDataTypeName(i);
+                        decl[i] = Storage.Contains(name) ? null : name;
+                    }
                     object[] row = new object[n];
                     r.GetValues(row);
                     raw.Add(row);
@@ -311,7 +320,7 @@ namespace SqlServerStandIn
         private void AddDefault(SchemaObjectName name, DefaultConstraintDefinition d)
         {
             string table = TableSql(name);
-            string db = table.Substring(0, table.LastIndexOf(".\"", StringComparison.Ordinal));
+            string db = DatabaseSql(name);
             string bare = StandInConnection.Quote(name.BaseIdentifier.Value);
             string copy = StandInConnection.Quote(name.BaseIdentifier.Value + "__stand_in");
             Bind("@__table", name.BaseIdentifier.Value);
