@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Text.Json;
 using dbHelper;
+using Opc.Ua.Reference.Client.Device;
 
 namespace Example
 {
@@ -34,5 +37,18 @@ namespace Example
             DB.DefaultConnectionString = ConnectionString(folder, "AMMWS");
             DBLocal.DefaultConnectionString = ConnectionString(folder, "AMMWS");
         }
+
+        /// <summary>Reads a machine's settings file (systemConfig, PLC servers, alarm texts) from the program's folder.</summary>
+        public static Settings LoadSettings(string file)
+        {
+            return JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, file)));
+        }
+    }
+
+    public class Settings
+    {
+        public Dictionary<string, string> systemConfig { get; set; }
+        public List<Server> OpcServers { get; set; }
+        public Dictionary<int, Dictionary<string, string>> AlarmLanguage { get; set; }
     }
 }

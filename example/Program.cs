@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Threading;
 using ControllerDAL;
+using ControllerLib.Business.Component;
+using Opc.Ua.Reference.Client;
 using ControllerModel;
 using dbHelper;
 
@@ -11,6 +15,7 @@ namespace Example
     /// <summary>
     /// Starts one part of the controller as its host program would:
     ///   dotnet run --project example -- dal
+    ///   dotnet run --project example -- glue
     /// </summary>
     public static class Program
     {
@@ -24,8 +29,14 @@ namespace Example
                     Host.Setup(folder);
                     Dal();
                     return 0;
+                case "glue":
+                    Host.Setup(folder);
+                    Glue();
+                    // The machine's watcher thread runs for the life of the process.
+                    Environment.Exit(0);
+                    return 0;
                 default:
-                    Console.WriteLine("usage: dotnet run --project example -- dal");
+                    Console.WriteLine("usage: dotnet run --project example -- dal|glue");
                     return 1;
             }
         }
@@ -80,6 +91,39 @@ insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,Clo
             process.AddProcessDataCollection(new List<ProcessDataCollectionModel> {
                 new ProcessDataCollectionModel { WorkOrderNo = "WO1", MachineID = 1, Batch = 3, ProcessType = 12, MachineType = 1, AttributeID = "Temp", AttributeName = "温度", AttributeValue = "85.5", StrCreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") } });
             Print("Collected in " + process.DbName + ":", db.ExecuteDataTable("select WorkOrderNo,Batch,AttributeID,AttributeValue,IsUpload from " + process.DbName + ".dbo.t_MFG_ProcessDataCollection"));
+        }
+
+        /// <summary>Inserts one glue work order with its formula for line 1 (two sections, two batches).</summary>
+        public static void InsertGlueWorkOrder(string WorkOrderNo)
+        {
+            DB db = new DB();
+            db.ExecuteNonQuery("insert into t_MFG_Formula(GUID,FormulaName) values('G1','Glue A')");
+            db.ExecuteNonQuery(@"insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,1,0,'R1','Rubber','GLUE',50,5,2,1,3,3,1)
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,1,0,'O1','Oil','OIL',3,5,2,1,3,3,1)
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,2,0,'R2','Filler','GLUE',20,5,2,1,3,3,1)");
+            db.ExecuteNonQuery("insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,BatchNum,FinishBatchNum,OrderState,OrderWeight,FinishWeight,LotNo) values(@no,'GA-01','G1',1,2,2,0,1,140,0,'L1')",
+                new System.Data.SqlClient.SqlParameter("@no", WorkOrderNo));
+        }
+
+        /// <summary>Part 002, glue line: the real GlueProcessMachine on the PLC stand-in.</summary>
+        private static void Glue()
+        {
+            InsertGlueWorkOrder("GWO1");
+            Settings settings = Host.LoadSettings("glue.json");
+            GlueProcessMachine machine = new GlueProcessMachine(settings.systemConfig, settings.OpcServers, new List<RedisService.DeviceItem.DeviceService>(), settings.AlarmLanguage, new Dictionary<string, Hashtable>());
+            Thread.Sleep(1000);
+            Console.WriteLine("Reset written, PLC completes the restart handshake");
+            PlcStandIn.Current.Set(52, "Glue.Restart.Complete", true);
+            Thread.Sleep(500);
+            Console.WriteLine("ResetComplete: " + machine.SystemState.ResetComplete);
+            machine.SystemStart();
+            Thread.Sleep(500);
+            Console.WriteLine("PLC reports Running");
+            PlcStandIn.Current.Set(52, "Glue.Running", true);
+            Thread.Sleep(1000);
+            Console.WriteLine("Order " + machine.listWorkOrders[0].WorkOrderNo + ": " + machine.listWorkOrders[0].WorkOrderProductionEnum + ", measuring section " + machine.RubberScaleScan.MeasuringSection.Section);
+            Console.WriteLine("The PLC stand-in received:");
+            foreach (string write in PlcStandIn.Current.Received) Console.WriteLine("  " + write);
         }
     }
 }

@@ -76,13 +76,47 @@ CREATE TABLE [dbo].[t_MFG_Formula](
 	[MaxRotatingSpeed] [decimal](18, 3) NULL)
 
 CREATE TABLE [dbo].[t_MFG_WorkOrder](
+	[id] [int] IDENTITY(1,1) NOT NULL,
 	[WorkOrderNo] [nvarchar](50) NOT NULL,
 	[ProductNo] [nvarchar](50) NULL,
 	[FormulaGUID] [nvarchar](50) NULL,
 	[LineID] [int] NULL,
 	[TargetBatchNum] [int] NULL,
+	[BatchNum] [int] NULL,
 	[FinishBatchNum] [int] NULL,
-	[OrderState] [int] NULL)
+	[OrderState] [int] NULL,
+	[OrderWeight] [decimal](18, 3) NULL,
+	[FinishWeight] [decimal](18, 3) NULL,
+	[LotNo] [nvarchar](50) NULL,
+	[JumpState] [int] NULL,
+	[JumpWorkOrderNo] [nvarchar](50) NULL)
+
+CREATE TABLE [dbo].[t_MFG_FormulaDetail](
+	[id] [int] IDENTITY(1,1) NOT NULL,
+	[FormulaGUID] [nvarchar](50) NULL,
+	[MachineID] [nvarchar](50) NULL,
+	[ScaleNo] [int] NULL,
+	[Section] [int] NULL,
+	[Interval] [int] NULL,
+	[MaterialNo] [nvarchar](50) NULL,
+	[MaterialName] [nvarchar](100) NULL,
+	[MaterialType] [nvarchar](50) NULL,
+	[SetValue] [decimal](18, 3) NULL,
+	[Speed] [decimal](18, 3) NULL,
+	[Drop] [decimal](18, 3) NULL,
+	[StopValue] [decimal](18, 3) NULL,
+	[OverproofUp] [decimal](18, 3) NULL,
+	[OverproofDown] [decimal](18, 3) NULL,
+	[Inch] [decimal](18, 3) NULL)
+
+CREATE TABLE [dbo].[t_MFG_WorkOrderCompletion](
+	[id] [int] IDENTITY(1,1) NOT NULL,
+	[WorkOrderNo] [nvarchar](50) NULL,
+	[Batch] [int] NULL,
+	[FormulaNo] [nvarchar](50) NULL,
+	[FormulaName] [nvarchar](100) NULL,
+	[BatchState] [int] NULL,
+	[CreateTime] [datetime] NULL)
 
 CREATE TABLE [dbo].[t_MFG_ProcessConfig](
 	[id] [int] IDENTITY(1,1) NOT NULL,

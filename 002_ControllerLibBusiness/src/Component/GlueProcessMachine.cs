@@ -9,7 +9,6 @@ using Opc.Ua.Reference.Client;
 using ControllerLib.Business.Scales;
 using Opc.Ua.Reference.Client.Device;
 using Opc.Ua.Reference.Client.Strategy;
-using System.Windows.Controls;
 using ControllerLib.Business.Enum;
 using ControllerModel;
 using ControllerLib.Business.Function;
@@ -120,6 +119,8 @@ namespace ControllerLib.Business.Component
                 {
                     Blender1 = new Blender(systemConfig, new BlenderAttribute { BlenderNo = 1, IsCollectedDataByBatch = false }, OpcuaConfig, MachineOpcServer, LanguageDic);
                 }
+                Blender1.OnAlarm += Blender1_OnAlarm;
+                Blender1.OnRunningChange += Blender1_OnRunningChange;
 
                 // The database creation and the blender watcher thread start last, after the scan
                 // and blender objects exist, because the thread reads Blender1 on its first pass.
@@ -236,22 +237,28 @@ namespace ControllerLib.Business.Component
 
                 if (MachineOpcServer.CommType == 0 || MachineOpcServer.CommType >= 11)
                 {
-                    // This assumes the server config has Restart, Ready and Reset groups. A
+                    // This assumes the server config has Restart, Stop, Ready, Reset and Pause groups. A
                     // missing group throws here and the rest of the setup is skipped.
                     PCRequestHandshakeRestart = new ZJPCRequestHandshake(MachineOpcuaSession, MachineOpcServer.Groups.Where(g => g.Name == "Restart").FirstOrDefault().Items, "Restart");
+                    PCRequestHandshakeStop = new ZJPCRequestHandshake(MachineOpcuaSession, MachineOpcServer.Groups.Where(g => g.Name == "Stop").FirstOrDefault().Items, "Stop");
                 }
                 else
                 {
                     PCRequestHandshakeRestart = new PCRequestHandshake(MachineOpcuaSession, MachineOpcServer.Groups.Where(g => g.Name == "Restart").FirstOrDefault().Items, "Restart");
+                    PCRequestHandshakeStop = new PCRequestHandshake(MachineOpcuaSession, MachineOpcServer.Groups.Where(g => g.Name == "Stop").FirstOrDefault().Items, "Stop");
                 }
 
                 PCRequestHandshakeRestart.DeviceActionComplete += PCRequestHandshakeRestart_DeviceActionComplete;
+                PCRequestHandshakeStop.DeviceActionComplete += PCRequestHandshakeStop_DeviceActionComplete;
 
                 OpcGroupReady = MachineOpcuaSession.CreateGroup(MachineOpcServer.Groups.Where(g => g.Name == "Ready").FirstOrDefault().Items, "Ready");
                 OpcGroupReady.AsyncWriteComplete += OpcGroupReady_AsyncWriteComplete;
 
                 OpcGroupReset = MachineOpcuaSession.CreateGroup(MachineOpcServer.Groups.Where(g => g.Name == "Reset").FirstOrDefault().Items, "Reset");
                 OpcGroupReset.AsyncWriteComplete += OpcGroupReset_AsyncWriteComplete;
+
+                OpcGroupPause = MachineOpcuaSession.CreateGroup(MachineOpcServer.Groups.Where(g => g.Name == "Pause").FirstOrDefault().Items, "Pause");
+                OpcGroupPause.AsyncWriteComplete += OpcGroupPause_AsyncWriteComplete;
 
                 InitHandshakeSubscription();
                 // The schedule is loaded before the reset, so the view has pending work orders
@@ -947,8 +954,6 @@ namespace ControllerLib.Business.Component
                         arrLog = new ArrayList();
                         arrLog.Add("执行计量停止交握");
                         Log.GetIns().WriteReadmeLog(arrLog, LogType.WriteReadmeLog, "Station");
-                        // PCRequestHandshakeStop is never assigned in the code shown, so this path
-                        // depends on it being set elsewhere.
                         SystemStop();
                     }
                     else
@@ -1593,6 +1598,7 @@ namespace ControllerLib.Business.Component
                     try
                     {
                         Thread.Sleep(10000);
+                        TestDBConn();
 
                         if (!string.IsNullOrEmpty(Blender1.CurrentWorkOrder.WorkOrderNo))
                         {

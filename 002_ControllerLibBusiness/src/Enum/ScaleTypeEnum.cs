@@ -20,6 +20,10 @@ namespace ControllerLib.Business.Enum
         /// <summary>
         /// 液体
         /// </summary>
-        LiquidScale
+        LiquidScale,
+        /// <summary>
+        /// 系统服务器 (PC) 的报警组
+        /// </summary>
+        ServerPC = 1000
     }
 }

@@ -1,0 +1,166 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Common;
+using ControllerDAL;
+using ControllerLib.Business.Model;
+using ControllerModel;
+using Opc.Ua.Reference.Client;
+using Opc.Ua.Reference.Client.Device;
+using Opc.Ua.Reference.Client.Event;
+using Opc.Ua.Reference.Client.Strategy;
+using static Common.Log;
+
+namespace ControllerLib.Business.Scales
+{
+    /// <summary>
+    /// 开炼机/滤胶机属性
+    /// </summary>
+    public class BlenderAttribute
+    {
+        public int BlenderNo { get; set; }
+        /// <summary>Process values are recorded under the batch (else under batch 0) and batch ends are reported.</summary>
+        public bool IsCollectedDataByBatch { get; set; }
+        public bool Running { get; set; }
+    }
+
+    /// <summary>
+    /// 开炼机/滤胶机: RealTime 1 running, 2 start button, 3 batch end, items from 100 up are process values,
+    /// recorded while its process runs (startProcess until Dispose). Group "Alarm" holds its alarms.
+    /// Writes "WorkOrder" (1 work order, 2 batch) when the process starts and "Reset" on Restart.
+    /// </summary>
+    public class Blender
+    {
+        public delegate void ScaleActionEventArgs(BlenderAttribute MixerProperty);
+        public delegate void BlenderAlarmEventArgs(List<Item> AlarmItems);
+        public event ScaleActionEventArgs OnReceiveData;
+        public event ScaleActionEventArgs OnRunningChange;
+        public event ScaleActionEventArgs OnStartProcess;
+        public event BlenderAlarmEventArgs OnAlarm;
+
+        private readonly Server server;
+        private readonly int MachineID;
+        private readonly WorkOrderProcess dboProcess = new WorkOrderProcess();
+        private readonly List<IOpcuaSubscription> subscriptions = new List<IOpcuaSubscription>();
+        private IOpcuaGroup WorkOrderGroup;
+        private IOpcuaGroup ResetGroup;
+        private bool StartButton;
+        private bool BatchEnd;
+        private bool ProcessRunning;
+
+        public Blender(Dictionary<string, string> systemConfig, BlenderAttribute BlenderProperty, IOpcuaConfig config, Server server, Dictionary<string, Hashtable> LanguageDic)
+        {
+            this.server = server;
+            this.BlenderProperty = BlenderProperty;
+            MachineID = systemConfig.TryGetValue("MachineID", out string id) && int.TryParse(id, out int machineID) ? machineID : 0;
+            OpcuaSession = server.CommType == 0 || server.CommType >= 11 ? new ZJSession(config, server) : new OpcuaSession(config, server, "");
+            OpcuaSession.ConnectComplete += OpcuaSession_ConnectComplete;
+            OpcuaSession.Create();
+        }
+
+        public BlenderAttribute BlenderProperty { get; }
+        public CurrentWorkOrderModel CurrentWorkOrder { get; } = new CurrentWorkOrderModel();
+        public IOpcuaSession OpcuaSession { get; }
+
+        private void OpcuaSession_ConnectComplete(bool Status)
+        {
+            try
+            {
+                WorkOrderGroup = OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == "WorkOrder").Items, "WorkOrder");
+                ResetGroup = OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == "Reset").Items, "Reset");
+                Subscribe("RealTime", DataChange);
+                Subscribe("Alarm", (values, handle) => OnAlarm?.Invoke(values.Where(v => v.ResultID).ToList()));
+            }
+            catch (Exception ex)
+            {
+                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
+            }
+        }
+
+        private void Subscribe(string GroupName, ReceiveEvent.DataChangeEventHandler handler)
+        {
+            Group group = server.Groups.FirstOrDefault(g => g.Name == GroupName && g.Num == 1);
+            if (group == null) return;
+            subscriptions.Add(server.CommType == 0 || server.CommType >= 11
+                ? new ZJSubscription(OpcuaSession, group.Items, "Blender" + GroupName, handler)
+                : new OpcuaSubscription(OpcuaSession, group.Items, "Blender" + GroupName, handler));
+        }
+
+        private void DataChange(Item[] values, object requestHandle)
+        {
+            try
+            {
+                List<BlenderProcessDataCollectionModel> samples = new List<BlenderProcessDataCollectionModel>();
+                foreach (Item item in values.Where(v => v.ResultID))
+                {
+                    switch (item.ClientHandle)
+                    {
+                        case 1:
+                            BlenderProperty.Running = (bool)item.Value;
+                            OnRunningChange?.Invoke(BlenderProperty);
+                            break;
+                        case 2:
+                            if ((bool)item.Value && !StartButton) OnStartProcess?.Invoke(BlenderProperty);
+                            StartButton = (bool)item.Value;
+                            break;
+                        case 3:
+                            if ((bool)item.Value && !BatchEnd && BlenderProperty.IsCollectedDataByBatch) OnReceiveData?.Invoke(BlenderProperty);
+                            BatchEnd = (bool)item.Value;
+                            break;
+                        default:
+                            if (item.ClientHandle >= 100 && ProcessRunning)
+                            {
+                                samples.Add(new BlenderProcessDataCollectionModel
+                                {
+                                    WorkOrderNo = CurrentWorkOrder.WorkOrderNo,
+                                    MachineID = MachineID,
+                                    Batch = BlenderProperty.IsCollectedDataByBatch ? CurrentWorkOrder.Batch : 0,
+                                    BlenderNo = BlenderProperty.BlenderNo,
+                                    MachineType = server.Num,
+                                    AttributeID = item.Name,
+                                    AttributeName = item.Name,
+                                    AttributeValue = System.Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture),
+                                    StrCreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")
+                                });
+                            }
+                            break;
+                    }
+                }
+                if (samples.Count > 0) dboProcess.AddBlenderProcessDataCollection(samples);
+            }
+            catch (Exception ex)
+            {
+                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
+            }
+        }
+
+        /// <summary>
+        /// 工艺启动: sends CurrentWorkOrder to the PLC and records the process values from now on.
+        /// </summary>
+        public void startProcess()
+        {
+            ProcessRunning = true;
+            Item[] items = WorkOrderGroup.Items.Select(i => new Item { ClientHandle = i.ClientHandle, NodeId = i.NodeId,
+                Value = i.ClientHandle == 1 ? (object)CurrentWorkOrder.WorkOrderNo : CurrentWorkOrder.Batch }).ToArray();
+            WorkOrderGroup.AsyncWrite(items, 0);
+        }
+
+        /// <summary>
+        /// 复位
+        /// </summary>
+        public void Restart()
+        {
+            ResetGroup.Items.ForEach(i => i.Value = true);
+            ResetGroup.AsyncWrite(ResetGroup.Items.ToArray(), 0);
+        }
+
+        /// <summary>
+        /// Ends the process (no more values are recorded); CurrentWorkOrder is kept.
+        /// </summary>
+        public void Dispose()
+        {
+            ProcessRunning = false;
+        }
+    }
+}

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Common;
+using ControllerDAL;
+using ControllerLib.Business.Enum;
+using ControllerLib.Business.Model;
+using Opc.Ua.Reference.Client;
+using Opc.Ua.Reference.Client.Device;
+using Opc.Ua.Reference.Client.Event;
+using Opc.Ua.Reference.Client.Strategy;
+using static Common.Log;
+
+namespace ControllerLib.Business.Scales
+{
+    /// <summary>
+    /// 胶料秤属性
+    /// </summary>
+    public class RubberScaleAttribute : ScaleAttribute
+    {
+        public bool RemoteCall { get; set; }
+        public bool RubberProcessEnd { get; set; }
+        /// <summary>Per material type the four check flags "Y"/"N" (systemConfig "RubberChecks", e.g. "GLUE=Y,Y,N,Y;OIL=N,N,N,N").</summary>
+        public Dictionary<string, string[]> RubberChecks { get; } = new Dictionary<string, string[]>();
+    }
+
+    /// <summary>
+    /// 扫码胶料秤: MeasurementStart sends the measuring section to the PLC ("Measuring": 1 work order,
+    /// 2 batch, 3 section, 4 the material to scan). RealTime 6 is the PLC's section-complete flag, 7 the
+    /// scanned barcode; a barcode is accepted when MaterialBarcode finds it for the material to scan.
+    /// </summary>
+    public class GlueScan
+    {
+        public delegate void ScaleActionEventArgs(RubberScaleAttribute ScaleProperty);
+        public event ScaleActionEventArgs OnSectionComplete;
+        public event ScaleActionEventArgs OnSectionFlagOffComplete;
+
+        private readonly Server server;
+        private readonly MaterialBarcode dboBarcode = new MaterialBarcode();
+        private IOpcuaGroup MeasuringGroup;
+        private IOpcuaSubscription subscription;
+        private bool SectionFlag;
+
+        public GlueScan(Dictionary<string, string> systemConfig, RubberScaleAttribute ScaleProperty, IOpcuaConfig config, Server server)
+        {
+            this.server = server;
+            this.ScaleProperty = ScaleProperty;
+            if (systemConfig.TryGetValue("RubberChecks", out string checks))
+            {
+                foreach (string check in checks.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] pair = check.Split('=');
+                    ScaleProperty.RubberChecks[pair[0].Trim()] = pair[1].Split(',').Select(f => f.Trim()).ToArray();
+                }
+            }
+            OpcuaSession = server.CommType == 0 || server.CommType >= 11 ? new ZJSession(config, server) : new OpcuaSession(config, server, "");
+            OpcuaSession.ConnectComplete += OpcuaSession_ConnectComplete;
+            OpcuaSession.Create();
+        }
+
+        public RubberScaleAttribute ScaleProperty { get; }
+        public MeasuringSectionModel MeasuringSection { get; } = new MeasuringSectionModel();
+        public IOpcuaSession OpcuaSession { get; }
+
+        private void OpcuaSession_ConnectComplete(bool Status)
+        {
+            try
+            {
+                MeasuringGroup = OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == "Measuring").Items, "Measuring");
+                List<Item> items = server.Groups.First(g => g.Name == "RealTime" && g.Num == 1).Items;
+                subscription = server.CommType == 0 || server.CommType >= 11
+                    ? new ZJSubscription(OpcuaSession, items, "RubberScale", new ReceiveEvent.DataChangeEventHandler(DataChange))
+                    : new OpcuaSubscription(OpcuaSession, items, "RubberScale", new ReceiveEvent.DataChangeEventHandler(DataChange));
+            }
+            catch (Exception ex)
+            {
+                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
+            }
+        }
+
+        private void DataChange(Item[] values, object requestHandle)
+        {
+            try
+            {
+                foreach (Item item in values.Where(v => v.ResultID))
+                {
+                    if (item.ClientHandle == 6 && (bool)item.Value != SectionFlag)
+                    {
+                        SectionFlag = (bool)item.Value;
+                        if (SectionFlag) OnSectionComplete?.Invoke(ScaleProperty);
+                        else OnSectionFlagOffComplete?.Invoke(ScaleProperty);
+                    }
+                    else if (item.ClientHandle == 7 && !string.IsNullOrEmpty(item.Value as string))
+                    {
+                        Scan((string)item.Value);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
+            }
+        }
+
+        /// <summary>
+        /// 扫码: the barcode of the material being metered is checked with its type's flags and marked used;
+        /// the next material follows, and after the last one the section is Complete.
+        /// </summary>
+        private void Scan(string Barcode)
+        {
+            RubberFormulaDetailModel material = MeasuringSection.FormulaDetailModels?.FirstOrDefault(m => m.MeteringEnum == MeteringEnum.Metering);
+            if (material == null) return;
+            string[] checks = ScaleProperty.RubberChecks.TryGetValue(material.MaterialType ?? "", out string[] c) ? c : new string[0];
+            if (!dboBarcode.CheckRubberScaleBarcode(Barcode, material.MaterialNo, checks) || !dboBarcode.UpdateRubberScaleBarcode(Barcode, material.MaterialNo))
+            {
+                material.RubberBarcodeScanEnum = RubberBarcodeScanEnum.WaitScanning;
+                Log.GetIns().WriteReadmeLog(new[] { "条码 " + Barcode + " 不符合原料 " + material.MaterialNo }, LogType.WriteReadmeLog, ScaleTypeEnum.RubberScale.ToString());
+                return;
+            }
+            material.RubberBarcodeScanEnum = RubberBarcodeScanEnum.ScanComplete;
+            material.MeteringEnum = MeteringEnum.MeteringComplete;
+            RubberFormulaDetailModel next = MeasuringSection.FormulaDetailModels.FirstOrDefault(m => m.MeteringEnum == MeteringEnum.WaitMetering);
+            if (next != null) next.MeteringEnum = MeteringEnum.Metering;
+            else MeasuringSection.SectionProductionEnum = SectionProductionEnum.Complete;
+            MeasuringSection.FormulaDetailModels.ResetRefresh();
+            Write(4, next == null ? "" : next.MaterialNo);
+        }
+
+        /// <summary>
+        /// 开始计量: sends the measuring section and its first material to the PLC.
+        /// </summary>
+        public void MeasurementStart()
+        {
+            Write(1, MeasuringSection.WorkOrderNo, MeasuringSection.CurrentBatch, MeasuringSection.Section,
+                MeasuringSection.FormulaDetailModels.FirstOrDefault(m => m.MeteringEnum == MeteringEnum.Metering)?.MaterialNo ?? "");
+        }
+
+        /// <summary>Writes the values to the "Measuring" items from handle FirstHandle on.</summary>
+        private void Write(int FirstHandle, params object[] Values)
+        {
+            Item[] items = Values.Select((v, i) => MeasuringGroup.Items.First(m => m.ClientHandle == FirstHandle + i))
+                .Select((m, i) => new Item { ClientHandle = m.ClientHandle, NodeId = m.NodeId, Value = Values[i] }).ToArray();
+            MeasuringGroup.AsyncWrite(items, FirstHandle);
+        }
+
+        /// <summary>
+        /// Clears the measuring section; the scale stays connected.
+        /// </summary>
+        public void Dispose()
+        {
+            MeasuringSection.Dispose();
+        }
+    }
+}
