@@ -93,24 +93,33 @@ insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,Clo
             Print("Collected in " + process.DbName + ":", db.ExecuteDataTable("select WorkOrderNo,Batch,AttributeID,AttributeValue,IsUpload from " + process.DbName + ".dbo.t_MFG_ProcessDataCollection"));
         }
 
-        /// <summary>Inserts one glue work order with its formula for line 1 (two sections, two batches).</summary>
-        public static void InsertGlueWorkOrder(string WorkOrderNo)
+        /// <summary>The glue formula G1 of machine 52: section 1 rubber R1 and oil O1, section 2 filler R2.</summary>
+        public static void InsertGlueFormula()
         {
-            DB db = new DB();
-            db.ExecuteNonQuery("insert into t_MFG_Formula(GUID,FormulaName) values('G1','Glue A')");
-            db.ExecuteNonQuery(@"insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,1,0,'R1','Rubber','GLUE',50,5,2,1,3,3,1)
+            new DB().ExecuteNonQuery(@"insert into t_MFG_Formula(GUID,FormulaName) values('G1','Glue A')
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,1,0,'R1','Rubber','GLUE',50,5,2,1,3,3,1)
 insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,1,0,'O1','Oil','OIL',3,5,2,1,3,3,1)
 insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue,Speed,[Drop],StopValue,OverproofUp,OverproofDown,Inch) values('G1','52',0,2,0,'R2','Filler','GLUE',20,5,2,1,3,3,1)");
-            db.ExecuteNonQuery("insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,BatchNum,FinishBatchNum,OrderState,OrderWeight,FinishWeight,LotNo) values(@no,'GA-01','G1',1,2,2,0,1,140,0,'L1')",
+        }
+
+        /// <summary>A running (Doing) order of formula G1 on line 1 with two batches.</summary>
+        public static void InsertGlueWorkOrder(string WorkOrderNo)
+        {
+            new DB().ExecuteNonQuery("insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,BatchNum,FinishBatchNum,OrderState,OrderWeight,FinishWeight,LotNo) values(@no,'GA-01','G1',1,2,2,0,1,140,0,'L1')",
                 new System.Data.SqlClient.SqlParameter("@no", WorkOrderNo));
+        }
+
+        public static GlueProcessMachine CreateGlueMachine(Settings settings)
+        {
+            return new GlueProcessMachine(settings.systemConfig, settings.OpcServers, new List<RedisService.DeviceItem.DeviceService>(), settings.AlarmLanguage, new Dictionary<string, Hashtable>());
         }
 
         /// <summary>Part 002, glue line: the real GlueProcessMachine on the PLC stand-in.</summary>
         private static void Glue()
         {
+            InsertGlueFormula();
             InsertGlueWorkOrder("GWO1");
-            Settings settings = Host.LoadSettings("glue.json");
-            GlueProcessMachine machine = new GlueProcessMachine(settings.systemConfig, settings.OpcServers, new List<RedisService.DeviceItem.DeviceService>(), settings.AlarmLanguage, new Dictionary<string, Hashtable>());
+            GlueProcessMachine machine = CreateGlueMachine(Host.LoadSettings("glue.json"));
             Thread.Sleep(1000);
             Console.WriteLine("Reset written, PLC completes the restart handshake");
             PlcStandIn.Current.Set(52, "Glue.Restart.Complete", true);
