@@ -5,7 +5,6 @@ using System.Data;
 using dbHelper;
 using Common;
 using System.Linq;
-using FormSystem.Model.Forms.Device; //引用命名空間
 
 namespace FormSystem.DAL.Forms
 {
@@ -216,7 +215,7 @@ namespace FormSystem.DAL.Forms
                     // row are dropped from the curve. The left joins on the SQL Server paths keep
                     // those samples instead.
                     var Values_02 = from L in t_mfg_processdatacollection.AsEnumerable()
-                                    join R in dt.AsEnumerable() on L.Field<int>("ProcessType") equals R.Field<int>("ConfigSN")
+                                    join R in dt.AsEnumerable() on L.Field<int>("ProcessType") equals int.Parse(R.Field<string>("ConfigSN"))
                                     select new
                                     {
                                         t_mfg_processdatacollection = L.Field<string>("AttributeValue"),
@@ -345,6 +344,7 @@ namespace FormSystem.DAL.Forms
                         }
                         else
                         {
+                            sbSQL.Clear();
                             sbSQL.Append(" declare @startTime as datetime ");
                             sbSQL.Append(" select @startTime=min([CreateTime]) from [AMMWS].[dbo].[t_MFG_ProcessDataCollection] ");
                             sbSQL.AppendFormat(" WHERE [WorkOrderNo]='{0}' and [Batch]={1} and [AttributeID]='{2}' ", WorkOrderNo, Batch, sAttributeID);
