@@ -68,6 +68,7 @@ CREATE TABLE [dbo].[t_BAS_BasicDataChange2](
 
 CREATE TABLE [dbo].[t_MFG_Formula](
 	[GUID] [nvarchar](50) NOT NULL,
+	[FormulaCode] [nvarchar](50) NULL,
 	[FormulaName] [nvarchar](100) NULL,
 	[P] [decimal](18, 3) NULL,
 	[I] [decimal](18, 3) NULL,
@@ -87,6 +88,7 @@ CREATE TABLE [dbo].[t_MFG_WorkOrder](
 CREATE TABLE [dbo].[t_MFG_ProcessConfig](
 	[id] [int] IDENTITY(1,1) NOT NULL,
 	[ConfigSN] [nvarchar](50) NULL,
+	[ConfigGroup] [nvarchar](50) NULL,
 	[ConfigCode] [nvarchar](50) NULL,
 	[zh-CN] [nvarchar](100) NULL,
 	[LanguageWordCode] [nvarchar](50) NULL)
@@ -135,4 +137,27 @@ CREATE TABLE [dbo].[t_MFG_BlenderProcessTypeRecord](
 	[AttributeName] [nvarchar](50) NULL,
 	[AttributeValue] [nvarchar](50) NULL,
 	[AttributeTime] [datetime] NULL,
+	[CreateTime] [datetime] NULL)
+
+CREATE TABLE [dbo].[t_MFG_WorkOrderCompletionBarcode](
+	[ID] [int] IDENTITY(1,1) NOT NULL,
+	[WorkOrderNo] [nvarchar](50) NULL,
+	[Batch] [int] NULL,
+	[IsValid] [bit] NULL,
+	[CreateTime] [datetime] NULL)
+
+CREATE TABLE [dbo].[t_MFG_WeighingRecord](
+	[ID] [int] IDENTITY(1,1) NOT NULL,
+	[WorkOrderNo] [nvarchar](50) NULL,
+	[Batch] [int] NULL,
+	[IsValid] [bit] NULL,
+	[WeighTime] [datetime] NULL)
+
+CREATE TABLE [dbo].[t_MFG_ProcessDataCollection](
+	[ID] [bigint] IDENTITY(1,1) NOT NULL,
+	[WorkOrderNo] [nvarchar](50) NULL,
+	[Batch] [int] NULL,
+	[ProcessType] [int] NULL,
+	[AttributeID] [nvarchar](50) NULL,
+	[AttributeValue] [nvarchar](50) NULL,
 	[CreateTime] [datetime] NULL)

@@ -255,10 +255,12 @@ namespace SqlServerStandIn
         }
 
         /// <summary>The type of an expression whose value SQLite does not type as SQL Server does.</summary>
-        private static Type Infer(ScalarExpression e)
+        private Type Infer(ScalarExpression e)
         {
+            Type declared;
             switch (e)
             {
+                case VariableReference v: return types.TryGetValue(v.Name, out declared) ? declared : null;
                 case CastCall c: return SqlFunctions.ClrType(TypeName(c.DataType));
                 case ConvertCall c: return SqlFunctions.ClrType(TypeName(c.DataType));
                 case ParenthesisExpression p: return Infer(p.Expression);
