@@ -19,7 +19,7 @@ namespace Example
             return "Data Source=" + folder + ";Initial Catalog=" + database;
         }
 
-        /// <summary>Makes an empty data folder with the databases and points DB and DBLocal at AMMWS.</summary>
+        /// <summary>Makes an empty data folder with the databases and points DB and DBLocal at AMMWS, MysqlHelper at MariaDB.</summary>
         public static void Setup(string folder)
         {
             SqlServerStandIn.SqlServerFactory.Register();
@@ -33,6 +33,8 @@ namespace Example
             }
             DB.DefaultConnectionString = ConnectionString(folder, "AMMWS");
             DBLocal.DefaultConnectionString = ConnectionString(folder, "AMMWS");
+            // MariaDB on this machine, with the user that .ci/run makes.
+            MysqlHelper.DefaultConnectionString = "Server=127.0.0.1;User ID=mixer;Password=mixer;Database=mixerdatacollection";
         }
     }
 }
