@@ -2,15 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using Common;
 using ControllerDAL;
 using ControllerModel;
 using dbHelper;
+using FormSystem.DAL.Forms;
 
 namespace Example
 {
     /// <summary>
     /// Starts one part of the controller as its host program would:
     ///   dotnet run --project example -- dal
+    ///   dotnet run --project example -- forms
     /// </summary>
     public static class Program
     {
@@ -24,8 +27,12 @@ namespace Example
                     Host.Setup(folder);
                     Dal();
                     return 0;
+                case "forms":
+                    Host.Setup(folder);
+                    Forms(folder);
+                    return 0;
                 default:
-                    Console.WriteLine("usage: dotnet run --project example -- dal");
+                    Console.WriteLine("usage: dotnet run --project example -- dal|forms");
                     return 1;
             }
         }
@@ -80,6 +87,26 @@ insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,Clo
             process.AddProcessDataCollection(new List<ProcessDataCollectionModel> {
                 new ProcessDataCollectionModel { WorkOrderNo = "WO1", MachineID = 1, Batch = 3, ProcessType = 12, MachineType = 1, AttributeID = "Temp", AttributeName = "温度", AttributeValue = "85.5", StrCreateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") } });
             Print("Collected in " + process.DbName + ":", db.ExecuteDataTable("select WorkOrderNo,Batch,AttributeID,AttributeValue,IsUpload from " + process.DbName + ".dbo.t_MFG_ProcessDataCollection"));
+        }
+
+        /// <summary>Part 003: process samples collected as the mixer does, then the report's curve of that batch.</summary>
+        private static void Forms(string folder)
+        {
+            WorkOrderProcess process = new WorkOrderProcess();
+            new D_Common().CreateProcessDataBase(process.DbName);
+            DateTime start = DateTime.Now.AddSeconds(-20);
+            List<ProcessDataCollectionModel> samples = new List<ProcessDataCollectionModel>();
+            for (int i = 0; i < 4; i++)
+            {
+                samples.Add(new ProcessDataCollectionModel { WorkOrderNo = "WO1", MachineID = 7, Batch = 3, ProcessType = i < 2 ? 12 : 3, MachineType = 1, AttributeID = "Temp", AttributeName = "温度", AttributeValue = (85.25 + 3 * i).ToString(System.Globalization.CultureInfo.InvariantCulture), StrCreateTime = start.AddSeconds(5 * i).ToString("yyyy-MM-dd HH:mm:ss") });
+            }
+            Console.WriteLine("AddProcessDataCollection(4 samples): " + process.AddProcessDataCollection(samples));
+            DB db = new DB();
+            db.ExecuteNonQuery("insert into t_MFG_ProcessConfig(ConfigSN,ConfigGroup,LanguageWordCode) values('12','A','W12'),('3','A','W3')");
+            db.ExecuteNonQuery("insert into t_MFG_WorkOrderCompletionBarcode(WorkOrderNo,Batch,IsValid,CreateTime) values('WO1',3,1,@t)", new System.Data.SqlClient.SqlParameter("@t", DateTime.Now));
+            Mtd.filePathWordBank = Path.Combine(folder, "WordBank.xml");
+            File.WriteAllText(Mtd.filePathWordBank, "<WordBank><Word WordCode=\"W12\" LanguageCode=\"zh-CN\" LanguageText=\"加料\"/></WordBank>");
+            Print("GetCurveValues(Temp, WO1, 3) from " + process.DbName + ":", new D_Rpt_DataCollection().GetCurveValues("Temp", "WO1", "3"));
         }
     }
 }
