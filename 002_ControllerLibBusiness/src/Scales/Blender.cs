@@ -8,8 +8,6 @@ using ControllerLib.Business.Model;
 using ControllerModel;
 using Opc.Ua.Reference.Client;
 using Opc.Ua.Reference.Client.Device;
-using Opc.Ua.Reference.Client.Event;
-using Opc.Ua.Reference.Client.Strategy;
 using static Common.Log;
 
 namespace ControllerLib.Business.Scales
@@ -30,7 +28,7 @@ namespace ControllerLib.Business.Scales
     /// recorded while its process runs (startProcess until Dispose). Group "Alarm" holds its alarms.
     /// Writes "WorkOrder" (1 work order, 2 batch) when the process starts and "Reset" on Restart.
     /// </summary>
-    public class Blender
+    public class Blender : PlcDevice
     {
         public delegate void ScaleActionEventArgs(BlenderAttribute MixerProperty);
         public delegate void BlenderAlarmEventArgs(List<Item> AlarmItems);
@@ -39,10 +37,8 @@ namespace ControllerLib.Business.Scales
         public event ScaleActionEventArgs OnStartProcess;
         public event BlenderAlarmEventArgs OnAlarm;
 
-        private readonly Server server;
         private readonly int MachineID;
         private readonly WorkOrderProcess dboProcess = new WorkOrderProcess();
-        private readonly List<IOpcuaSubscription> subscriptions = new List<IOpcuaSubscription>();
         private IOpcuaGroup WorkOrderGroup;
         private IOpcuaGroup ResetGroup;
         private bool StartButton;
@@ -50,41 +46,21 @@ namespace ControllerLib.Business.Scales
         private bool ProcessRunning;
 
         public Blender(Dictionary<string, string> systemConfig, BlenderAttribute BlenderProperty, IOpcuaConfig config, Server server, Dictionary<string, Hashtable> LanguageDic)
+            : base(config, server)
         {
-            this.server = server;
             this.BlenderProperty = BlenderProperty;
             MachineID = systemConfig.TryGetValue("MachineID", out string id) && int.TryParse(id, out int machineID) ? machineID : 0;
-            OpcuaSession = server.CommType == 0 || server.CommType >= 11 ? new ZJSession(config, server) : new OpcuaSession(config, server, "");
-            OpcuaSession.ConnectComplete += OpcuaSession_ConnectComplete;
             OpcuaSession.Create();
         }
 
         public BlenderAttribute BlenderProperty { get; }
         public CurrentWorkOrderModel CurrentWorkOrder { get; } = new CurrentWorkOrderModel();
-        public IOpcuaSession OpcuaSession { get; }
-
-        private void OpcuaSession_ConnectComplete(bool Status)
+        protected override void Connected()
         {
-            try
-            {
-                WorkOrderGroup = OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == "WorkOrder").Items, "WorkOrder");
-                ResetGroup = OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == "Reset").Items, "Reset");
-                Subscribe("RealTime", DataChange);
-                Subscribe("Alarm", (values, handle) => OnAlarm?.Invoke(values.Where(v => v.ResultID).ToList()));
-            }
-            catch (Exception ex)
-            {
-                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
-            }
-        }
-
-        private void Subscribe(string GroupName, ReceiveEvent.DataChangeEventHandler handler)
-        {
-            Group group = server.Groups.FirstOrDefault(g => g.Name == GroupName && g.Num == 1);
-            if (group == null) return;
-            subscriptions.Add(server.CommType == 0 || server.CommType >= 11
-                ? new ZJSubscription(OpcuaSession, group.Items, "Blender" + GroupName, handler)
-                : new OpcuaSubscription(OpcuaSession, group.Items, "Blender" + GroupName, handler));
+            WorkOrderGroup = CreateGroup("WorkOrder");
+            ResetGroup = CreateGroup("Reset");
+            Subscribe("RealTime", DataChange);
+            Subscribe("Alarm", (values, handle) => OnAlarm?.Invoke(values.Where(v => v.ResultID).ToList()));
         }
 
         private void DataChange(Item[] values, object requestHandle)

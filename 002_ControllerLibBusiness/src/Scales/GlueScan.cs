@@ -7,8 +7,6 @@ using ControllerLib.Business.Enum;
 using ControllerLib.Business.Model;
 using Opc.Ua.Reference.Client;
 using Opc.Ua.Reference.Client.Device;
-using Opc.Ua.Reference.Client.Event;
-using Opc.Ua.Reference.Client.Strategy;
 using static Common.Log;
 
 namespace ControllerLib.Business.Scales
@@ -29,21 +27,19 @@ namespace ControllerLib.Business.Scales
     /// 2 batch, 3 section, 4 the material to scan). RealTime 6 is the PLC's section-complete flag, 7 the
     /// scanned barcode; a barcode is accepted when MaterialBarcode finds it for the material to scan.
     /// </summary>
-    public class GlueScan
+    public class GlueScan : PlcDevice
     {
         public delegate void ScaleActionEventArgs(RubberScaleAttribute ScaleProperty);
         public event ScaleActionEventArgs OnSectionComplete;
         public event ScaleActionEventArgs OnSectionFlagOffComplete;
 
-        private readonly Server server;
         private readonly MaterialBarcode dboBarcode = new MaterialBarcode();
         private IOpcuaGroup MeasuringGroup;
-        private IOpcuaSubscription subscription;
         private bool SectionFlag;
 
         public GlueScan(Dictionary<string, string> systemConfig, RubberScaleAttribute ScaleProperty, IOpcuaConfig config, Server server)
+            : base(config, server)
         {
-            this.server = server;
             this.ScaleProperty = ScaleProperty;
             if (systemConfig.TryGetValue("RubberChecks", out string checks))
             {
@@ -53,29 +49,15 @@ namespace ControllerLib.Business.Scales
                     ScaleProperty.RubberChecks[pair[0].Trim()] = pair[1].Split(',').Select(f => f.Trim()).ToArray();
                 }
             }
-            OpcuaSession = server.CommType == 0 || server.CommType >= 11 ? new ZJSession(config, server) : new OpcuaSession(config, server, "");
-            OpcuaSession.ConnectComplete += OpcuaSession_ConnectComplete;
             OpcuaSession.Create();
         }
 
         public RubberScaleAttribute ScaleProperty { get; }
         public MeasuringSectionModel MeasuringSection { get; } = new MeasuringSectionModel();
-        public IOpcuaSession OpcuaSession { get; }
-
-        private void OpcuaSession_ConnectComplete(bool Status)
+        protected override void Connected()
         {
-            try
-            {
-                MeasuringGroup = OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == "Measuring").Items, "Measuring");
-                List<Item> items = server.Groups.First(g => g.Name == "RealTime" && g.Num == 1).Items;
-                subscription = server.CommType == 0 || server.CommType >= 11
-                    ? new ZJSubscription(OpcuaSession, items, "RubberScale", new ReceiveEvent.DataChangeEventHandler(DataChange))
-                    : new OpcuaSubscription(OpcuaSession, items, "RubberScale", new ReceiveEvent.DataChangeEventHandler(DataChange));
-            }
-            catch (Exception ex)
-            {
-                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
-            }
+            MeasuringGroup = CreateGroup("Measuring");
+            Subscribe("RealTime", DataChange);
         }
 
         private void DataChange(Item[] values, object requestHandle)
