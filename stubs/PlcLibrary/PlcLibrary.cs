@@ -191,9 +191,10 @@ namespace Opc.Ua.Reference.Client
 
         public event Action<bool> ConnectComplete;
 
+        /// <summary>Connects at once: ConnectComplete runs before Create returns.</summary>
         public void Create()
         {
-            Task.Run(() => ConnectComplete?.Invoke(true));
+            ConnectComplete?.Invoke(true);
         }
 
         public IOpcuaGroup CreateGroup(List<Item> items, string name)
