@@ -63,7 +63,7 @@ namespace Controller.Tests
             return machine;
         }
 
-        private void CompleteSection(GlueProcessMachine machine, int batch, int section)
+        private void CompleteSection(int batch, int section)
         {
             Plc.Set(52, "Glue.SectionComplete", true);
             Plc.Set(52, "Glue.SectionComplete", false);
@@ -131,13 +131,13 @@ namespace Controller.Tests
         {
             GlueProcessMachine machine = Run();
             Program.InsertGlueWorkOrder("GWO2");
-            CompleteSection(machine, 1, 2);
+            CompleteSection(1, 2);
             Assert.Equal("GWO1", machine.Blender1.CurrentWorkOrder.WorkOrderNo);
             WaitFor(() => Equals(Node("Glue.Blender.WorkOrderNo"), "GWO1"));
-            CompleteSection(machine, 2, 1);
+            CompleteSection(2, 1);
             Assert.Equal(1, Count("select count(*) from t_MFG_WorkOrderCompletion where WorkOrderNo='GWO1' and Batch=1"));
             Assert.Equal(1, Count("select FinishBatchNum from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));
-            CompleteSection(machine, 2, 2);
+            CompleteSection(2, 2);
             Plc.Set(52, "Glue.SectionComplete", true);
             WaitFor(() => Equals(Node("Glue.Measuring.WorkOrderNo"), "GWO2"));
             Assert.Equal((int)WorkOrderStateEnum.End, Count("select OrderState from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));
@@ -153,7 +153,7 @@ namespace Controller.Tests
             Assert.Equal(1, machine.UpdateWorkOrderBatch(true));
             machine.GetCurrentWorkOrder(out string no, out int batch);
             Assert.Equal(("GWO1", 0), (no, batch));
-            CompleteSection(machine, 1, 2);
+            CompleteSection(1, 2);
             Plc.Received.Clear();
             Plc.Set(52, "Glue.SectionComplete", true);
             WaitFor(() => Equals(Node("Glue.Restart.Request"), true));
@@ -236,7 +236,7 @@ namespace Controller.Tests
             settings.systemConfig["Blender1Completed"] = "1";
             string table = new ControllerDAL.WorkOrderProcess().DbName + ".dbo.t_MFG_BlenderProcessDataCollection";
             GlueProcessMachine machine = Run();
-            CompleteSection(machine, 1, 2);
+            CompleteSection(1, 2);
             Plc.Set(52, "Glue.Temp", 80.5);
             WaitFor(() => Count("select count(*) from " + table + " where WorkOrderNo='GWO1' and AttributeID='Temp' and AttributeValue='80.5' and Batch=0") == 1);
             Thread.Sleep(11000);
@@ -249,7 +249,7 @@ namespace Controller.Tests
             Program.InsertGlueFormula();
             new DB().ExecuteNonQuery("insert into t_BAS_BasicDataChange1(DataChangeGUID) values('G2')");
             machine = Run();
-            CompleteSection(machine, 1, 2);
+            CompleteSection(1, 2);
             WaitFor(() => Equals(new DB().ExecuteScalar("select DataChangeGUID from t_BAS_BasicDataChange2"), "G2"), 12);
             Plc.Set(52, "Glue.Temp", 82.5);
             Assert.Equal(0, (int)new DB().ExecuteScalar("select count(*) from " + table));
