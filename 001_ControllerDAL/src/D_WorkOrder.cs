@@ -88,6 +88,19 @@ namespace ControllerDAL
         }
 
         /// <summary>
+        /// 工单批次状态: the batch's completion record gets the state (WorkOrderBatchStateEnum); it is added when missing.
+        /// </summary>
+        public void UpdateWorkOrderCompletionState(WorkOrderCompletionModel model, int BatchState)
+        {
+            int updated = dbo.ExecuteNonQuery("update t_MFG_WorkOrderCompletion set BatchState=@BatchState where WorkOrderNo=@WorkOrderNo and Batch=@Batch",
+                new SqlParameter("@BatchState", BatchState), new SqlParameter("@WorkOrderNo", model.WorkOrderNo), new SqlParameter("@Batch", model.Batch));
+            if (updated > 0) return;
+            dbo.ExecuteNonQuery("insert into t_MFG_WorkOrderCompletion(WorkOrderNo,Batch,FormulaNo,FormulaName,BatchState,CreateTime) values(@WorkOrderNo,@Batch,@FormulaNo,@FormulaName,@BatchState,getdate())",
+                new SqlParameter("@WorkOrderNo", model.WorkOrderNo), new SqlParameter("@Batch", model.Batch), new SqlParameter("@BatchState", BatchState),
+                new SqlParameter("@FormulaNo", (object)model.FormulaNo ?? DBNull.Value), new SqlParameter("@FormulaName", (object)model.FormulaName ?? DBNull.Value));
+        }
+
+        /// <summary>
         /// 是否有待包装的工单: a completed batch that is not packaged yet.
         /// </summary>
         public bool HavePackagingWorkorder()
