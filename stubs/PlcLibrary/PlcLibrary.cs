@@ -337,7 +337,3 @@ namespace Opc.Ua.Reference.Client.Handshake
         public ZJPCRequestHandshake(IOpcuaSession session, List<Item> items, string name) : base(session, items, name) { }
     }
 }
-
-namespace Opc.Ua.Reference.Client.Object { }
-namespace Opc.Ua.Reference.Client.Entites { }
-namespace Opc.Ua.Reference.Client.Message { }
