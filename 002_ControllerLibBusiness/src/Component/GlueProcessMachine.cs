@@ -479,6 +479,7 @@ namespace ControllerLib.Business.Component
                             serialNo++;
                         }
                     }
+                    ScheduleModels.Clear();
                     ScheduleModels.AddRange(ScheduleDates);
                 }
             }

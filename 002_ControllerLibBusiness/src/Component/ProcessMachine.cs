@@ -5,13 +5,9 @@ using System.Threading.Tasks;
 using ControllerLib.Business.Model;
 using Opc.Ua.Reference.Client;
 using ControllerModel;
-using Opc.Ua.Reference.Client.Object;
 using Opc.Ua.Reference.Client.Device;
 using ControllerLib.Business.Scales;
 using ControllerLib.Business.Enum;
-using Opc.Ua.Reference.Client.Entites;
-using Opc.Ua.Reference.Client.Message;
-using ControllerLib.Business.Interface;
 using System.Windows;
 using System.Data;
 using ControllerDAL;
@@ -703,17 +699,18 @@ namespace ControllerLib.Business.Component
                 string uriRR = string.Format("monitor/json/M/{0}/ProcessRealTime", MachineAttribute.MachineID);
 
                 MonitorJsonFormat.MixerMonitor RR = new MonitorJsonFormat.MixerMonitor();
-                RR.SetTemp = 96;
-                RR.ActTemp = 45;
-                RR.SetPressure = 82;
-                RR.ActPressure = 151;
-                RR.SetSpeed = 12;
-                RR.ActSpeed = 22;
-                RR.SetTime = 85;
-                RR.ActTime = 56;
-                RR.ActCurrent = 54;
-                RR.ActPower = 25;
-                RR.SetCurrent = 59;
+                MixerAttribute mixer = MixerMachine.MixerProperty;
+                RR.SetTemp = mixer.SetTemp;
+                RR.ActTemp = mixer.ActTemp;
+                RR.SetPressure = mixer.SetPressure;
+                RR.ActPressure = mixer.ActPressure;
+                RR.SetSpeed = mixer.SetSpeed;
+                RR.ActSpeed = mixer.ActSpeed;
+                RR.SetTime = mixer.SetTime;
+                RR.ActTime = mixer.ActTime;
+                RR.ActCurrent = mixer.ActCurrent;
+                RR.ActPower = mixer.ActPower;
+                RR.SetCurrent = mixer.SetCurrent;
 
                 string messageRR = Newtonsoft.Json.JsonConvert.SerializeObject(RR);//序列化 
                 // AtMostOnce means a message can be lost and is never resent. The next one-second
@@ -1274,8 +1271,8 @@ namespace ControllerLib.Business.Component
                 arrLog.Add("工单排程中删除一张工单");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Process, "Blender1");
 
-                // Both handlers add the whole current list to BlenderScheduleWorkOrders, and
-                // nothing is cleared first.
+                // Both handlers replace BlenderScheduleWorkOrders with the whole current list.
+                BlenderScheduleWorkOrders.Clear();
                 BlenderScheduleWorkOrders.AddRange(listBlenderWorkOrders);
             }
             catch (Exception ex)
@@ -1297,6 +1294,7 @@ namespace ControllerLib.Business.Component
                 arrLog.Add("工单排程中工单状态改变");
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Process, "Blender1");
 
+                BlenderScheduleWorkOrders.Clear();
                 BlenderScheduleWorkOrders.AddRange(listBlenderWorkOrders);
             }
             catch (Exception ex)

@@ -27,6 +27,34 @@ namespace ControllerLib.Business.Model
     }
 
     /// <summary>
+    /// 开炼机工单: a batch the mixer finished, waiting for or on open mill 1. A change of its batch state
+    /// raises WorkOrderBatchStateEnumValueChange.
+    /// </summary>
+    public class BlenderWorkOrderModel
+    {
+        public delegate void ValueChangeEventHandler(WorkOrderBatchStateEnum OldValue, WorkOrderBatchStateEnum Value);
+        public event ValueChangeEventHandler WorkOrderBatchStateEnumValueChange;
+        private WorkOrderBatchStateEnum _WorkOrderBatchStateEnum;
+
+        public string WorkOrderNo { get; set; }
+        public int Batch { get; set; }
+        public string FormulaNo { get; set; }
+        public string FormulaName { get; set; }
+        public WorkOrderProductionEnum WorkOrderProductionEnum { get; set; }
+        public WorkOrderBatchStateEnum WorkOrderBatchStateEnum
+        {
+            get { return _WorkOrderBatchStateEnum; }
+            set
+            {
+                if (_WorkOrderBatchStateEnum == value) return;
+                WorkOrderBatchStateEnum old = _WorkOrderBatchStateEnum;
+                _WorkOrderBatchStateEnum = value;
+                WorkOrderBatchStateEnumValueChange?.Invoke(old, value);
+            }
+        }
+    }
+
+    /// <summary>
     /// 秤配方: the sections one scale weighs in each batch.
     /// </summary>
     public class ScaleFormulaModel

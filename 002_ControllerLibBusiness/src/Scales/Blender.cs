@@ -39,8 +39,6 @@ namespace ControllerLib.Business.Scales
 
         private readonly int MachineID;
         private readonly WorkOrderProcess dboProcess = new WorkOrderProcess();
-        private IOpcuaGroup WorkOrderGroup;
-        private IOpcuaGroup ResetGroup;
         private bool StartButton;
         private bool BatchEnd;
         private bool ProcessRunning;
@@ -57,8 +55,6 @@ namespace ControllerLib.Business.Scales
         public CurrentWorkOrderModel CurrentWorkOrder { get; } = new CurrentWorkOrderModel();
         protected override void Connected()
         {
-            WorkOrderGroup = CreateGroup("WorkOrder");
-            ResetGroup = CreateGroup("Reset");
             Subscribe("RealTime", DataChange);
             Subscribe("Alarm", (values, handle) => OnAlarm?.Invoke(values.Where(v => v.ResultID).ToList()));
         }
@@ -117,9 +113,7 @@ namespace ControllerLib.Business.Scales
         public void startProcess()
         {
             ProcessRunning = true;
-            Item[] items = WorkOrderGroup.Items.Select(i => new Item { ClientHandle = i.ClientHandle, NodeId = i.NodeId,
-                Value = i.ClientHandle == 1 ? (object)CurrentWorkOrder.WorkOrderNo : CurrentWorkOrder.Batch }).ToArray();
-            WorkOrderGroup.AsyncWrite(items, 0);
+            Write("WorkOrder", i => i.ClientHandle == 1 ? (object)CurrentWorkOrder.WorkOrderNo : CurrentWorkOrder.Batch);
         }
 
         /// <summary>
@@ -127,8 +121,7 @@ namespace ControllerLib.Business.Scales
         /// </summary>
         public void Restart()
         {
-            ResetGroup.Items.ForEach(i => i.Value = true);
-            ResetGroup.AsyncWrite(ResetGroup.Items.ToArray(), 0);
+            Write("Reset", i => true);
         }
 
         /// <summary>

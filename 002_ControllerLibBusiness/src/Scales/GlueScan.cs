@@ -12,35 +12,18 @@ using static Common.Log;
 namespace ControllerLib.Business.Scales
 {
     /// <summary>
-    /// 胶料秤属性
-    /// </summary>
-    public class RubberScaleAttribute : ScaleAttribute
-    {
-        public bool RemoteCall { get; set; }
-        public bool RubberProcessEnd { get; set; }
-        /// <summary>Per material type the four check flags "Y"/"N" (systemConfig "RubberChecks", e.g. "GLUE=Y,Y,N,Y;OIL=N,N,N,N").</summary>
-        public Dictionary<string, string[]> RubberChecks { get; } = new Dictionary<string, string[]>();
-    }
-
-    /// <summary>
     /// 扫码胶料秤: MeasurementStart sends the measuring section to the PLC ("Measuring": 1 work order,
-    /// 2 batch, 3 section, 4 the material to scan). RealTime 6 is the PLC's section-complete flag, 7 the
-    /// scanned barcode; a barcode is accepted when MaterialBarcode finds it for the material to scan.
+    /// 2 batch, 3 section, 4 the material to scan). RealTime 7 is the scanned barcode; a barcode is
+    /// accepted when MaterialBarcode finds it for the material to scan.
     /// </summary>
-    public class GlueScan : PlcDevice
+    public class GlueScan : RubberScale
     {
-        public delegate void ScaleActionEventArgs(RubberScaleAttribute ScaleProperty);
-        public event ScaleActionEventArgs OnSectionComplete;
-        public event ScaleActionEventArgs OnSectionFlagOffComplete;
-
         private readonly MaterialBarcode dboBarcode = new MaterialBarcode();
         private IOpcuaGroup MeasuringGroup;
-        private bool SectionFlag;
 
         public GlueScan(Dictionary<string, string> systemConfig, RubberScaleAttribute ScaleProperty, IOpcuaConfig config, Server server)
-            : base(config, server)
+            : base(ScaleProperty, config, server)
         {
-            this.ScaleProperty = ScaleProperty;
             if (systemConfig.TryGetValue("RubberChecks", out string checks))
             {
                 foreach (string check in checks.Split(';', StringSplitOptions.RemoveEmptyEntries))
@@ -49,39 +32,17 @@ namespace ControllerLib.Business.Scales
                     ScaleProperty.RubberChecks[pair[0].Trim()] = pair[1].Split(',').Select(f => f.Trim()).ToArray();
                 }
             }
-            OpcuaSession.Create();
         }
 
-        public RubberScaleAttribute ScaleProperty { get; }
-        public MeasuringSectionModel MeasuringSection { get; } = new MeasuringSectionModel();
         protected override void Connected()
         {
             MeasuringGroup = CreateGroup("Measuring");
-            Subscribe("RealTime", DataChange);
+            base.Connected();
         }
 
-        private void DataChange(Item[] values, object requestHandle)
+        protected override void ItemChange(Item item)
         {
-            try
-            {
-                foreach (Item item in values.Where(v => v.ResultID))
-                {
-                    if (item.ClientHandle == 6 && (bool)item.Value != SectionFlag)
-                    {
-                        SectionFlag = (bool)item.Value;
-                        if (SectionFlag) OnSectionComplete?.Invoke(ScaleProperty);
-                        else OnSectionFlagOffComplete?.Invoke(ScaleProperty);
-                    }
-                    else if (item.ClientHandle == 7 && !string.IsNullOrEmpty(item.Value as string))
-                    {
-                        Scan((string)item.Value);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.GetIns().WriteErrorLog(ex, LogType.ConsoleErrolog);
-            }
+            if (item.ClientHandle == 7 && !string.IsNullOrEmpty(item.Value as string)) Scan((string)item.Value);
         }
 
         /// <summary>

@@ -19,6 +19,7 @@ namespace ControllerLib.Business.Scales
     {
         protected readonly Server server;
         private readonly List<IOpcuaSubscription> subscriptions = new List<IOpcuaSubscription>();
+        private readonly Dictionary<string, IOpcuaGroup> groups = new Dictionary<string, IOpcuaGroup>();
 
         protected PlcDevice(IOpcuaConfig config, Server server)
         {
@@ -28,6 +29,7 @@ namespace ControllerLib.Business.Scales
             {
                 try
                 {
+                    groups.Clear();
                     Connected();
                 }
                 catch (Exception ex)
@@ -46,6 +48,13 @@ namespace ControllerLib.Business.Scales
         protected IOpcuaGroup CreateGroup(string GroupName)
         {
             return OpcuaSession.CreateGroup(server.Groups.First(g => g.Name == GroupName).Items, GroupName);
+        }
+
+        /// <summary>Writes to every item of the group (created on first use) the value that Value gives for it.</summary>
+        protected void Write(string GroupName, Func<Item, object> Value)
+        {
+            if (!groups.TryGetValue(GroupName, out IOpcuaGroup group)) groups[GroupName] = group = CreateGroup(GroupName);
+            group.AsyncWrite(group.Items.Select(i => new Item { ClientHandle = i.ClientHandle, NodeId = i.NodeId, Value = Value(i) }).ToArray(), GroupName);
         }
 
         /// <summary>Subscribes the group (Num 1) of that name, if the server has one.</summary>
