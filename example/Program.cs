@@ -18,6 +18,7 @@ namespace Example
     /// Starts one part of the controller as its host program would:
     ///   dotnet run --project example -- dal
     ///   dotnet run --project example -- glue
+    ///   dotnet run --project example -- mixer
     ///   dotnet run --project example -- forms
     /// </summary>
     public static class Program
@@ -38,12 +39,18 @@ namespace Example
                     // The machine's watcher thread runs for the life of the process.
                     Environment.Exit(0);
                     return 0;
+                case "mixer":
+                    Host.Setup(folder);
+                    Mixer();
+                    // Open mill 2's watcher thread runs for the life of the process.
+                    Environment.Exit(0);
+                    return 0;
                 case "forms":
                     Host.Setup(folder);
                     Forms(folder);
                     return 0;
                 default:
-                    Console.WriteLine("usage: dotnet run --project example -- dal|glue|forms");
+                    Console.WriteLine("usage: dotnet run --project example -- dal|glue|mixer|forms");
                     return 1;
             }
         }
@@ -138,6 +145,49 @@ insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,M
             PlcStandIn.Current.Set(52, "Glue.Running", true);
             Thread.Sleep(1000);
             Console.WriteLine("Order " + machine.listWorkOrders[0].WorkOrderNo + ": " + machine.listWorkOrders[0].WorkOrderProductionEnum + ", measuring section " + machine.RubberScaleScan.MeasuringSection.Section);
+            Console.WriteLine("The PLC stand-in received:");
+            foreach (string write in PlcStandIn.Current.Received) Console.WriteLine("  " + write);
+        }
+
+        /// <summary>
+        /// The mixer formula M1 of machine 7: rubber scale (0) and host scale (1) sections 1 and 2, and the
+        /// process steps' actions (ADD) and conditions (TIME).
+        /// </summary>
+        public static void InsertMixerFormula()
+        {
+            new DB().ExecuteNonQuery(@"insert into t_MFG_Formula(GUID,FormulaName) values('M1','Tread master')
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue) values('M1','7',0,1,0,'R1','Natural rubber','GLUE',60)
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue) values('M1','7',0,2,0,'R2','Reclaim','GLUE',15)
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue) values('M1','7',1,1,0,'C1','Carbon black','CB',30)
+insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,MaterialNo,MaterialName,MaterialType,SetValue) values('M1','7',1,2,0,'C2','Silica','CB',10)
+insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('12','ADD','加料','W12')
+insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('3','TIME','时间','W3')");
+        }
+
+        /// <summary>A running order of M1 on line 1 with its two mixing steps.</summary>
+        public static void InsertMixerWorkOrder(string WorkOrderNo, int Batches)
+        {
+            new DB().ExecuteNonQuery(@"insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,BatchNum,FinishBatchNum,OrderState,LotNo) values(@no,'MT-01','M1',1,@batches,@batches,0,1,'L1')
+insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,ClosingConditionID,MixingTime,MixingTemp,RotateSpeed,Pressure) values(@no,1,1,'ADD',1,2,30,110,40,6.5)
+insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,ClosingConditionID,MixingTime,MixingTemp,RotateSpeed,Pressure) values(@no,2,2,'ADD',1,2,45,125,35,6.5)",
+                new System.Data.SqlClient.SqlParameter("@no", WorkOrderNo), new System.Data.SqlClient.SqlParameter("@batches", Batches));
+        }
+
+        public static ProcessMachine CreateMixerMachine(Settings settings, Dictionary<string, Hashtable> LanguageDic = null)
+        {
+            return new ProcessMachine(settings.systemConfig, settings.OpcServers, new List<RedisService.DeviceItem.DeviceService>(), settings.AlarmLanguage, LanguageDic ?? new Dictionary<string, Hashtable>());
+        }
+
+        /// <summary>Part 002, mixer line: the real ProcessMachine on the PLC stand-in, MQTT to the broker on this machine.</summary>
+        private static void Mixer()
+        {
+            InsertMixerFormula();
+            InsertMixerWorkOrder("MWO1", 2);
+            ProcessMachine machine = CreateMixerMachine(Host.LoadSettings("mixer.json"));
+            Console.WriteLine("Order " + machine.listWorkOrders[0].WorkOrderNo + ": " + machine.listWorkOrders[0].WorkOrderProductionEnum + ", batch " + machine.listWorkOrders[0].CurrentBatch);
+            machine.MixerStart();
+            Thread.Sleep(500);
+            Console.WriteLine("Mixer: order " + machine.MixerMachine.CurrentWorkOrder.WorkOrderNo + " batch " + machine.MixerMachine.CurrentWorkOrder.CurrentBatch + " of " + machine.MixerMachine.CurrentWorkOrder.Batch);
             Console.WriteLine("The PLC stand-in received:");
             foreach (string write in PlcStandIn.Current.Received) Console.WriteLine("  " + write);
         }
