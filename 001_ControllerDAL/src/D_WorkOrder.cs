@@ -78,12 +78,12 @@ namespace ControllerDAL
         }
 
         /// <summary>
-        /// 工单批次完成记录
+        /// 工单批次完成记录 with its batch state (WorkOrderBatchStateEnum, 0 by default)
         /// </summary>
-        public void AddWorkOrderCompletion(WorkOrderCompletionModel model)
+        public void AddWorkOrderCompletion(WorkOrderCompletionModel model, int BatchState = 0)
         {
-            dbo.ExecuteNonQuery("insert into t_MFG_WorkOrderCompletion(WorkOrderNo,Batch,FormulaNo,FormulaName,BatchState,CreateTime) values(@WorkOrderNo,@Batch,@FormulaNo,@FormulaName,0,getdate())",
-                new SqlParameter("@WorkOrderNo", model.WorkOrderNo), new SqlParameter("@Batch", model.Batch),
+            dbo.ExecuteNonQuery("insert into t_MFG_WorkOrderCompletion(WorkOrderNo,Batch,FormulaNo,FormulaName,BatchState,CreateTime) values(@WorkOrderNo,@Batch,@FormulaNo,@FormulaName,@BatchState,getdate())",
+                new SqlParameter("@WorkOrderNo", model.WorkOrderNo), new SqlParameter("@Batch", model.Batch), new SqlParameter("@BatchState", BatchState),
                 new SqlParameter("@FormulaNo", (object)model.FormulaNo ?? DBNull.Value), new SqlParameter("@FormulaName", (object)model.FormulaName ?? DBNull.Value));
         }
 
@@ -94,10 +94,7 @@ namespace ControllerDAL
         {
             int updated = dbo.ExecuteNonQuery("update t_MFG_WorkOrderCompletion set BatchState=@BatchState where WorkOrderNo=@WorkOrderNo and Batch=@Batch",
                 new SqlParameter("@BatchState", BatchState), new SqlParameter("@WorkOrderNo", model.WorkOrderNo), new SqlParameter("@Batch", model.Batch));
-            if (updated > 0) return;
-            dbo.ExecuteNonQuery("insert into t_MFG_WorkOrderCompletion(WorkOrderNo,Batch,FormulaNo,FormulaName,BatchState,CreateTime) values(@WorkOrderNo,@Batch,@FormulaNo,@FormulaName,@BatchState,getdate())",
-                new SqlParameter("@WorkOrderNo", model.WorkOrderNo), new SqlParameter("@Batch", model.Batch), new SqlParameter("@BatchState", BatchState),
-                new SqlParameter("@FormulaNo", (object)model.FormulaNo ?? DBNull.Value), new SqlParameter("@FormulaName", (object)model.FormulaName ?? DBNull.Value));
+            if (updated == 0) AddWorkOrderCompletion(model, BatchState);
         }
 
         /// <summary>
