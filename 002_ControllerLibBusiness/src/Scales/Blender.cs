@@ -39,8 +39,6 @@ namespace ControllerLib.Business.Scales
 
         private readonly int MachineID;
         private readonly WorkOrderProcess dboProcess = new WorkOrderProcess();
-        private bool StartButton;
-        private bool BatchEnd;
         private bool ProcessRunning;
 
         public Blender(Dictionary<string, string> systemConfig, BlenderAttribute BlenderProperty, IOpcuaConfig config, Server server, Dictionary<string, Hashtable> LanguageDic)
@@ -73,12 +71,10 @@ namespace ControllerLib.Business.Scales
                             OnRunningChange?.Invoke(BlenderProperty);
                             break;
                         case 2:
-                            if ((bool)item.Value && !StartButton) OnStartProcess?.Invoke(BlenderProperty);
-                            StartButton = (bool)item.Value;
+                            if (Edge(item) > 0) OnStartProcess?.Invoke(BlenderProperty);
                             break;
                         case 3:
-                            if ((bool)item.Value && !BatchEnd && BlenderProperty.IsCollectedDataByBatch) OnReceiveData?.Invoke(BlenderProperty);
-                            BatchEnd = (bool)item.Value;
+                            if (Edge(item) > 0 && BlenderProperty.IsCollectedDataByBatch) OnReceiveData?.Invoke(BlenderProperty);
                             break;
                         default:
                             if (item.ClientHandle >= 100 && ProcessRunning)

@@ -50,7 +50,6 @@ namespace ControllerLib.Business.Scales
         private readonly Dictionary<string, string> systemConfig;
         private readonly Dictionary<string, Hashtable> LanguageDic;
         private readonly WorkOrderProcess dboProcess = new WorkOrderProcess();
-        private readonly bool[] Signals = new bool[15];
 
         public MixerEx(Dictionary<string, string> systemConfig, IOpcuaConfig config, Server server, Dictionary<string, Hashtable> LanguageDic)
             : base(config, server)
@@ -85,11 +84,8 @@ namespace ControllerLib.Business.Scales
                     else if (handle == 4) MixerValveState.OpenDischargeDoorEnough = (bool)item.Value;
                     else if (handle >= 21 && handle <= 31)
                         typeof(MixerAttribute).GetProperty(Values[handle - 21]).SetValue(MixerProperty, System.Convert.ToDouble(item.Value));
-                    else if (handle >= 11 && handle <= 14)
+                    else if (handle >= 11 && handle <= 14 && Edge(item) > 0)
                     {
-                        bool rising = (bool)item.Value && !Signals[handle];
-                        Signals[handle] = (bool)item.Value;
-                        if (!rising) continue;
                         if (handle == 11) OnReceiveData?.Invoke(MixerProperty);
                         else if (handle == 12) OnHostCALL?.Invoke(MixerProperty);
                         else if (handle == 13) OnRubberCALL?.Invoke(MixerProperty);

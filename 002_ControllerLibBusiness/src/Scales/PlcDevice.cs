@@ -20,6 +20,7 @@ namespace ControllerLib.Business.Scales
         protected readonly Server server;
         private readonly List<IOpcuaSubscription> subscriptions = new List<IOpcuaSubscription>();
         private readonly Dictionary<string, IOpcuaGroup> groups = new Dictionary<string, IOpcuaGroup>();
+        private readonly Dictionary<int, bool> signals = new Dictionary<int, bool>();
 
         protected PlcDevice(IOpcuaConfig config, Server server)
         {
@@ -55,6 +56,14 @@ namespace ControllerLib.Business.Scales
         {
             if (!groups.TryGetValue(GroupName, out IOpcuaGroup group)) groups[GroupName] = group = CreateGroup(GroupName);
             group.AsyncWrite(group.Items.Select(i => new Item { ClientHandle = i.ClientHandle, NodeId = i.NodeId, Value = Value(i) }).ToArray(), GroupName);
+        }
+
+        /// <summary>The edge of a bool item against its last value: 1 rising (false to true), -1 falling, 0 none.</summary>
+        protected int Edge(Item item)
+        {
+            bool was = signals.TryGetValue(item.ClientHandle, out bool last) && last;
+            signals[item.ClientHandle] = (bool)item.Value;
+            return (bool)item.Value == was ? 0 : was ? -1 : 1;
         }
 
         /// <summary>Subscribes the group (Num 1) of that name, if the server has one.</summary>

@@ -30,8 +30,6 @@ namespace ControllerLib.Business.Scales
         public event ScaleActionEventArgs OnSectionComplete;
         public event ScaleActionEventArgs OnSectionFlagOffComplete;
 
-        private bool SectionFlag;
-
         public RubberScale(RubberScaleAttribute ScaleProperty, IOpcuaConfig config, Server server)
             : base(config, server)
         {
@@ -52,11 +50,11 @@ namespace ControllerLib.Business.Scales
             {
                 foreach (Item item in values.Where(v => v.ResultID))
                 {
-                    if (item.ClientHandle == 6 && (bool)item.Value != SectionFlag)
+                    if (item.ClientHandle == 6)
                     {
-                        SectionFlag = (bool)item.Value;
-                        if (SectionFlag) OnSectionComplete?.Invoke(ScaleProperty);
-                        else OnSectionFlagOffComplete?.Invoke(ScaleProperty);
+                        int edge = Edge(item);
+                        if (edge > 0) OnSectionComplete?.Invoke(ScaleProperty);
+                        else if (edge < 0) OnSectionFlagOffComplete?.Invoke(ScaleProperty);
                     }
                     else
                     {
