@@ -6,6 +6,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using Common;
 using ControllerLib.Business.Enum;
+using ControllerLib.Business.Function;
 using ControllerLib.Business.Model;
 using ControllerLib.Business.Scales;
 using ControllerModel;
@@ -60,7 +61,7 @@ namespace ControllerLib.Business.Component
                 {
                     listWorkOrders[0].WorkOrderProductionEnum = WorkOrderProductionEnum.InProduction;
                     listWorkOrders[0].CurrentBatch = listWorkOrders[0].FinishBatch + 1;
-                    new[] { RubberScale, ManualScale, RubberScaleScan }.ToList().ForEach(MeasureNext);
+                    RubberScales.ForEach(MeasureNext);
                 }
             }
             catch (Exception ex)
@@ -79,6 +80,9 @@ namespace ControllerLib.Business.Component
         /// <summary>开炼机工单: the batches the mixer finished, in order.</summary>
         public ObservableCollection<BlenderWorkOrderModel> listBlenderWorkOrders { get; } = new ObservableCollection<BlenderWorkOrderModel>();
         public AsyncObservableCollection<BlenderWorkOrderModel> BlenderScheduleWorkOrders { get; } = new AsyncObservableCollection<BlenderWorkOrderModel>();
+
+        /// <summary>The scales of the line that feed rubber and exist.</summary>
+        private List<RubberScale> RubberScales => new[] { RubberScale, ManualScale, RubberScaleScan }.Where(s => s != null).ToList();
 
         private WorkOrderModel InProductionOrder => listWorkOrders.FirstOrDefault(w => w.WorkOrderProductionEnum == WorkOrderProductionEnum.InProduction);
 
@@ -209,7 +213,7 @@ namespace ControllerLib.Business.Component
         {
             WorkOrderModel wo = InProductionOrder;
             List<SectionFormulaModel> sections = wo?.ScaleFormulaModels.FirstOrDefault(s => s.ScaleType == ScaleTypeEnum.RubberScale)?.SectionFormulaModels;
-            if (scale == null || sections == null || sections.Count == 0) return;
+            if (sections == null || sections.Count == 0) return;
             MeasuringSectionModel measuring = scale.MeasuringSection;
             bool sameOrder = measuring.WorkOrderNo == wo.WorkOrderNo;
             SectionFormulaModel next = sections.FirstOrDefault(s => sameOrder && s.Section > measuring.Section);
@@ -285,7 +289,7 @@ namespace ControllerLib.Business.Component
             if (WorkOrderEnd) wo.Batch = total;
             wo.TargetBatch = total;
             wo.ScaleFormulaModels.ForEach(s => s.Batch = s.TargetBatch = total);
-            foreach (RubberScale scale in new[] { RubberScale, ManualScale, RubberScaleScan }.Where(s => s != null && s.MeasuringSection.WorkOrderNo == wo.WorkOrderNo))
+            foreach (RubberScale scale in RubberScales.Where(s => s.MeasuringSection.WorkOrderNo == wo.WorkOrderNo))
                 scale.MeasuringSection.Batch = total;
             return total;
         }
@@ -295,7 +299,8 @@ namespace ControllerLib.Business.Component
         /// </summary>
         public virtual void ChangeLanguage()
         {
-            if (!systemConfig.TryGetValue("Language", out string language) || LanguageDic == null || !LanguageDic.TryGetValue(language, out Hashtable words)) return;
+            Hashtable words = CommonFunction.GetLanguageWords(systemConfig, LanguageDic);
+            if (words == null) return;
             lock (AlarmMsg.AlarmLists.LockRefresh)
             {
                 foreach (SysAlarmModel alarm in AlarmMsg.AlarmLists) alarm.AlarmNote = words[alarm.AlarmCode] as string ?? alarm.AlarmNote;
@@ -315,7 +320,7 @@ namespace ControllerLib.Business.Component
         /// </summary>
         public override void Dispose()
         {
-            foreach (PlcDevice device in new PlcDevice[] { RubberScale, ManualScale, RubberScaleScan, HostScale }.Where(d => d != null))
+            foreach (PlcDevice device in RubberScales.Append<PlcDevice>(HostScale).Where(d => d != null))
                 device.OpcuaSession.Dispose();
         }
     }

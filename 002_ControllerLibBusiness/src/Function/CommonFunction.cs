@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.Net.NetworkInformation;
 
 namespace ControllerLib.Business.Function
@@ -20,6 +22,14 @@ namespace ControllerLib.Business.Function
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The texts (word code, text) of the language that systemConfig "Language" names in LanguageDic, or null.
+        /// </summary>
+        public static Hashtable GetLanguageWords(Dictionary<string, string> systemConfig, Dictionary<string, Hashtable> LanguageDic)
+        {
+            return systemConfig.TryGetValue("Language", out string language) && LanguageDic != null && LanguageDic.TryGetValue(language, out Hashtable words) ? words : null;
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Data;
 using System.Linq;
 using Common;
 using ControllerDAL;
+using ControllerLib.Business.Function;
 using ControllerLib.Business.Model;
 using Opc.Ua.Reference.Client;
 using Opc.Ua.Reference.Client.Device;
@@ -152,7 +153,8 @@ namespace ControllerLib.Business.Scales
         /// </summary>
         public void ChangeLanguage()
         {
-            if (!systemConfig.TryGetValue("Language", out string language) || LanguageDic == null || !LanguageDic.TryGetValue(language, out Hashtable words)) return;
+            Hashtable words = CommonFunction.GetLanguageWords(systemConfig, LanguageDic);
+            if (words == null) return;
             string Text(object codes) => string.Join(",", codes.ToString().Split(',', StringSplitOptions.RemoveEmptyEntries).Select(c => words[c] ?? c));
             foreach (DataRow step in ProcessSteps.Rows)
             {
