@@ -280,7 +280,8 @@ namespace SqlServerStandIn
 
         private static Type StorageType(List<object[]> rows, int i)
         {
-            object first = rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull));
+            // A column of text and other values (ISNULL(text, 0)) is text, as SQL Server types it.
+            object first = rows.Select(r => r[i]).FirstOrDefault(v => v is string) ?? rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull));
             if (first is long) return rows.All(r => r[i] is DBNull || ((long)r[i] >= int.MinValue && (long)r[i] <= int.MaxValue)) ? typeof(int) : typeof(long);
             if (first is double) return typeof(decimal);
             if (first is byte[]) return typeof(byte[]);

@@ -17,6 +17,7 @@ namespace SqlServerStandIn
             c.CreateFunction<string, object, object, object>("tsql_datediff", DateDiff);
             c.CreateFunction<string, object, object, object>("tsql_dateadd", DateAdd);
             c.CreateFunction<object, object>("tsql_datetime", v => IsNull(v) ? null : ToDate(v).ToString(DateFormat));
+            c.CreateFunction<object, long, object>("tsql_decimal", Decimal);
             c.CreateFunction("tsql_getdate", () => DateTime.Now.ToString(DateFormat), false);
             c.CreateFunction<string, int>("fulltextserviceproperty", _ => 0);
         }
@@ -30,6 +31,13 @@ namespace SqlServerStandIn
             if (a is string && b is string) return (string)a + (string)b;
             if (a is long && b is long) return (long)a + (long)b;
             return Convert.ToDouble(a, CultureInfo.InvariantCulture) + Convert.ToDouble(b, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>CAST(v AS decimal(p, s)): rounded in decimal to s places, halves away from zero.</summary>
+        private static object Decimal(object v, long scale)
+        {
+            if (IsNull(v)) return null;
+            return (double)Math.Round(Convert.ToDecimal(v, CultureInfo.InvariantCulture), (int)scale, MidpointRounding.AwayFromZero);
         }
 
         public static DateTime ToDate(object v)

@@ -95,8 +95,8 @@ namespace SqlServerStandIn
             else if (clr == typeof(decimal))
             {
                 SqlDataTypeReference sql = (SqlDataTypeReference)node.DataType;
-                Replace(node.DataType, "REAL");
-                Wrap(node, "round(", ", " + (sql.Parameters.Count > 1 ? sql.Parameters[1].Value : "0") + ")");
+                replace[node.FirstTokenIndex] = "tsql_decimal";
+                Replace(node.Parameter.LastTokenIndex + 1, node.LastTokenIndex - 1, ", " + (sql.Parameters.Count > 1 ? sql.Parameters[1].Value : "0"));
             }
             else if (clr == typeof(double) || clr == typeof(float))
             {

@@ -139,8 +139,8 @@ namespace Controller.Tests
                 insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,FinishBatchNum,OrderState) values('WO1','P-1','F1',1,5,2,0)
                 insert into t_MFG_WorkOrder(WorkOrderNo,ProductNo,FormulaGUID,LineID,TargetBatchNum,FinishBatchNum,OrderState) values('WO2','P-2','F1',1,8,0,1)
                 insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('12','ADD','加料','W12')
-                insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('2','PF','平台','W2')
-                insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ActionID,PlatformID,MixingTime,Pressure) values('WO1',2,2,1,null,40,6.5)
+                insert into t_MFG_ProcessConfig(ConfigSN,ConfigCode,[zh-CN],LanguageWordCode) values('2','PF','平台','W2'),('26','HS','高速','W26')
+                insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ActionID,PlatformID,MixingTime,Pressure,HighLowSpeedID) values('WO1',2,2,1,null,40,6.5,3)
                 insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ActionID,PlatformID,MixingTime) values('WO1',1,1,1,2,30)
                 insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ActionID,MixingTime) values('WO2',1,1,1,55)");
         }
@@ -155,6 +155,7 @@ namespace Controller.Tests
             Assert.Equal(1, wo1.Rows[0]["SN"]);
             Assert.Equal("W12,W2", wo1.Rows[0]["WordCode"]);
             Assert.Equal("W12", wo1.Rows[1]["WordCode"]);
+            Assert.Equal("0,26", wo1.Rows[0]["HighLowSpeed"] + "," + wo1.Rows[1]["HighLowSpeed"]); // text, as ISNULL's first argument
             Assert.Equal(12, wo1.Rows[0]["Type"]);
             Assert.Equal(3, wo1.Rows[0]["CurrentBatch"]);
             Assert.Equal(7m, wo1.Rows[1]["Pressure"]);

@@ -86,7 +86,7 @@ namespace Controller.Tests
             common.CreateProcessDataBase("AMMWS20240701");
             string insert = ".dbo.t_MFG_ProcessDataCollection(WorkOrderNo,Batch,ProcessType,AttributeID,AttributeValue,CreateTime) values";
             db.ExecuteNonQuery(@"insert into t_MFG_WorkOrderCompletionBarcode(WorkOrderNo,Batch,IsValid,CreateTime) values('WO1',3,1,'2024-08-15 10:00:00')
-                insert into AMMWS20240101" + insert + @"('WO1',3,12,'Temp','80.04','2024-06-30 23:59:58'),('WO1',3,12,'Speed','40','2024-06-30 23:59:58')
+                insert into AMMWS20240101" + insert + @"('WO1',3,12,'Temp','80.05','2024-06-30 23:59:58'),('WO1',3,12,'Speed','40','2024-06-30 23:59:58')
                 insert into AMMWS20240701" + insert + "('WO1',3,12,'Temp','81.06','2024-07-01 00:00:03'),('WO1',3,26,'Temp','90','2024-07-01 00:00:05')");
             UseXmlWordBank();
             D_Rpt_DataCollection rpt = new D_Rpt_DataCollection();
@@ -94,7 +94,7 @@ namespace Controller.Tests
             DataTable t = rpt.GetCurveValues("Temp", "WO1", "3");
             Assert.Equal("0,1,2", Column(t, "ValueIndex"));
             Assert.Equal("0,5,7", Column(t, "XValues"));
-            Assert.Equal(new[] { 80.0m, 81.1m, 90m }, t.Rows.Cast<DataRow>().Select(r => (decimal)r["YValues"]));
+            Assert.Equal(new[] { 80.1m, 81.1m, 90m }, t.Rows.Cast<DataRow>().Select(r => (decimal)r["YValues"]));
             Assert.Equal(new DateTime(2024, 6, 30, 23, 59, 58), t.Rows[0]["XTimes"]);
             Assert.Equal("W12,W12,W26", Column(t, "ProcessName")); // the word code: the caller translates it
 
