@@ -138,6 +138,7 @@ namespace Controller.Tests
             Assert.Equal(1, Count("select count(*) from t_MFG_WorkOrderCompletion where WorkOrderNo='GWO1' and Batch=1"));
             Assert.Equal(1, Count("select FinishBatchNum from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));
             CompleteSection(2, 2);
+            WaitFor(() => Equals(Node("Glue.Blender.Batch"), 2)); // the blender goes on with the batch
             Plc.Set(52, "Glue.SectionComplete", true);
             WaitFor(() => Equals(Node("Glue.Measuring.WorkOrderNo"), "GWO2"));
             Assert.Equal((int)WorkOrderStateEnum.End, Count("select OrderState from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));
@@ -237,11 +238,13 @@ namespace Controller.Tests
             string table = new ControllerDAL.WorkOrderProcess().DbName + ".dbo.t_MFG_BlenderProcessDataCollection";
             GlueProcessMachine machine = Run();
             CompleteSection(1, 2);
+            Plc.Set(52, "Glue.Stop.Start", true); // a handshake item, not a process value
             Plc.Set(52, "Glue.Temp", 80.5);
             WaitFor(() => Count("select count(*) from " + table + " where WorkOrderNo='GWO1' and AttributeID='Temp' and AttributeValue='80.5' and Batch=0") == 1);
             Thread.Sleep(11000);
             Plc.Set(52, "Glue.Temp", 81.5);
             Assert.Equal(1, Count("select count(*) from " + table));
+            Assert.Null(machine.Blender1.CurrentWorkOrder.WorkOrderNo); // ended once
 
             settings.systemConfig["Blender1Completed"] = "600";
             Host.Setup(folder + "b");

@@ -282,7 +282,7 @@ namespace Controller.Tests
             BatchEnd(1);
             BatchEnd(1);
             BatchEnd(3);
-            Assert.Equal("W1540", machine.RemoveFirstWorkorder());
+            Assert.Equal(new[] { 1, 2, 3 }, machine.BlenderScheduleWorkOrders.Select(o => o.Batch));
             var orders = machine.listBlenderWorkOrders.ToList();
 
             Pulse(50, "Mill1.Start");
@@ -300,8 +300,7 @@ namespace Controller.Tests
             Assert.Equal("W1538", machine.RemoveFirstWorkorder());
             Pulse(50, "Mill1.BatchEnd");
             Assert.Equal(new[] { 3 }, machine.BlenderScheduleWorkOrders.Select(o => o.Batch));
-            Thread.Sleep(200);
-            Assert.Single(Plc.Received, r => r.StartsWith("51 Mill2.WorkOrder.WorkOrderNo"));
+            WaitFor(() => Equals(Node(51, "Mill2.WorkOrder.Batch"), 2)); // open mill 2 goes on with the batch
 
             Pulse(50, "Mill1.Start");
             machine.BlenderReset();
@@ -348,6 +347,7 @@ namespace Controller.Tests
             Recorded(1);
             Thread.Sleep(11000);
             Recorded(0);
+            Assert.All(lines, l => Assert.Null(l.Item1.Blender2.CurrentWorkOrder.WorkOrderNo)); // ended once
         }
 
         [Fact]

@@ -137,13 +137,13 @@ namespace ControllerLib.Business.Component
         }
 
         /// <summary>
-        /// A machine alarm that is not active yet is recorded in t_SYS_AlarmLog with the order in production.
+        /// A machine alarm that is not active yet on its server is recorded in t_SYS_AlarmLog with the order in production.
         /// </summary>
-        protected void AddMachineAlarm(SysAlarmModel alarmModel)
+        protected void AddMachineAlarm(SysAlarmModel alarmModel, int serverNum)
         {
             try
             {
-                if (AlarmMsg.AlarmLists.Any(a => a.AlarmCode == alarmModel.AlarmCode)) return;
+                if (AlarmMsg.AlarmLists.Any(a => a.AlarmGroup == serverNum.ToString() && a.AlarmCode == alarmModel.AlarmCode)) return;
                 GetCurrentWorkOrder(out string WorkOrderNo, out int CurrentBatch);
                 alarmModel.WorkOrderNo = WorkOrderNo;
                 alarmModel.Batch = CurrentBatch;

@@ -204,7 +204,7 @@ namespace ControllerLib.Business.Component
                             LocalAlarmItems.Add(Item);
                             if ((bool)Item.Value)
                             {
-                                AddMachineAlarm(alarmModel);
+                                AddMachineAlarm(alarmModel, (int)ScaleTypeEnum.ServerPC);
                             }
                         }
                     }
@@ -1410,10 +1410,8 @@ namespace ControllerLib.Business.Component
                 // The blender timeout clock restarts at each section completion, before the
                 // blender work order is compared.
                 dtime = System.DateTime.Now;
-                // Disposing here happens before the work order comparison below, so that
-                // comparison reads Blender1.CurrentWorkOrder after Dispose. When the number
-                // differs, the blender is restarted with the scale's work order, formula and
-                // current batch.
+                // Dispose ends the blender's process and clears Blender1.CurrentWorkOrder, so the
+                // blender is restarted with the scale's work order, formula and current batch.
                 Blender1?.Dispose();
                 if (Blender1.CurrentWorkOrder.WorkOrderNo != RubberScaleScan.MeasuringSection.WorkOrderNo)
                 {
@@ -1562,7 +1560,7 @@ namespace ControllerLib.Business.Component
 
                         if ((bool)Item.Value)
                         {
-                            AddMachineAlarm(alarmModel);
+                            AddMachineAlarm(alarmModel, 52);
                         }
                     }
                     // Blender alarms are reported under group number 52, the same number used to

@@ -533,7 +533,7 @@ namespace ControllerLib.Business.Component
                         // remaining items are skipped.
                         if ((bool)item.Value)
                         {
-                            AddMachineAlarm(Alarm);
+                            AddMachineAlarm(Alarm, MachineAttribute.UseHighMixerControl ? 20 : 10);
                         }
                     }
 
@@ -959,7 +959,7 @@ namespace ControllerLib.Business.Component
                         Alarm.MachineID = MachineAttribute.MachineID;
                         if ((bool)item.Value)
                         {
-                            AddMachineAlarm(Alarm);
+                            AddMachineAlarm(Alarm, 50);
                         }
                     }
 
@@ -1083,8 +1083,8 @@ namespace ControllerLib.Business.Component
                     // This timestamp restarts ReadThread's idle countdown for open mill 2.
                     dtime = DateTime.Now;
                     Blender2?.Dispose();
-                    // Open mill 2 is restarted only when the order number changes. Later batches
-                    // of the same order keep it running without a restart.
+                    // Dispose clears open mill 2's order, so it is started again with each
+                    // finished batch and keeps running for the later batches of the order.
                     if (Blender2.CurrentWorkOrder.WorkOrderNo != woCompleted.WorkOrderNo)
                     {
                         arrLog = new System.Collections.ArrayList();
@@ -1126,7 +1126,7 @@ namespace ControllerLib.Business.Component
                         Alarm.MachineID = MachineAttribute.MachineID;
                         if ((bool)item.Value)
                         {
-                            AddMachineAlarm(Alarm);
+                            AddMachineAlarm(Alarm, 51);
                         }
                     }
 

@@ -125,11 +125,11 @@ namespace ControllerLib.Business.Component
                 Batch = Batch,
                 FormulaNo = order?.FormulaNo,
                 FormulaName = order?.FormulaName,
-                WorkOrderProductionEnum = WorkOrderProductionEnum.WaitProduction,
-                WorkOrderBatchStateEnum = WorkOrderBatchStateEnum.MixerComplete
+                WorkOrderProductionEnum = WorkOrderProductionEnum.WaitProduction
             };
             wo.WorkOrderBatchStateEnumValueChange += wo_WorkOrderBatchStateEnumValueChange;
             listBlenderWorkOrders.Add(wo);
+            wo.WorkOrderBatchStateEnum = WorkOrderBatchStateEnum.MixerComplete;
         }
 
         /// <summary>

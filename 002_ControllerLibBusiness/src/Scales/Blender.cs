@@ -24,7 +24,7 @@ namespace ControllerLib.Business.Scales
     }
 
     /// <summary>
-    /// 开炼机/滤胶机: RealTime 1 running, 2 start button, 3 batch end, items from 100 up are process values,
+    /// 开炼机/滤胶机: RealTime 1 running, 2 start button, 3 batch end, items 100 to 299 are process values,
     /// recorded while its process runs (startProcess until Dispose). Group "Alarm" holds its alarms.
     /// Writes "WorkOrder" (1 work order, 2 batch) when the process starts and "Reset" on Restart.
     /// </summary>
@@ -77,7 +77,7 @@ namespace ControllerLib.Business.Scales
                             if (Edge(item) > 0 && BlenderProperty.IsCollectedDataByBatch) OnReceiveData?.Invoke(BlenderProperty);
                             break;
                         default:
-                            if (item.ClientHandle >= 100 && ProcessRunning)
+                            if (item.ClientHandle >= 100 && item.ClientHandle < 300 && ProcessRunning)
                             {
                                 samples.Add(new BlenderProcessDataCollectionModel
                                 {
@@ -121,11 +121,12 @@ namespace ControllerLib.Business.Scales
         }
 
         /// <summary>
-        /// Ends the process (no more values are recorded); CurrentWorkOrder is kept.
+        /// Ends the process (no more values are recorded) and clears CurrentWorkOrder.
         /// </summary>
         public void Dispose()
         {
             ProcessRunning = false;
+            CurrentWorkOrder.Dispose();
         }
     }
 }
