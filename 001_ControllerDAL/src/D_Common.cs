@@ -27,8 +27,7 @@ namespace ControllerDAL
         /// <returns></returns>
         public Boolean CreateProcessDataBase(string DbName)
         {
-            // Stays false unless all three scripts run and each returns a number, so a false
-            // result can mean that a later step was skipped.
+            // Stays false unless all three scripts run and each returns a number.
             bool result = false;
             try
             {
@@ -97,9 +96,9 @@ namespace ControllerDAL
 
                                 ", DbName);
                 object oResult = dbo.ExecuteScalar(sql.ToString());
-                // Only a fresh database ('2') goes on to table creation. If the database already
-                // exists ('1'), both table checks are skipped and the method returns false.
-                if (int.Parse(oResult.ToString()) > 1)
+                // A database that already exists ('1') goes on to table creation as a fresh one
+                // ('2') does, so tables missing from an earlier failed run are still created.
+                if (int.Parse(oResult.ToString()) >= 1)
                 {
                     sql.Clear();
                     sql.AppendFormat(@"

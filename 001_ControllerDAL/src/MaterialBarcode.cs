@@ -98,9 +98,7 @@ namespace ControllerDAL
             }
             catch
             {
-                // Every error returns false, so the caller cannot tell a failed connection from a
-                // barcode that matched nothing.
-                return false;
+                throw;
             }
            
         }

@@ -27,13 +27,17 @@ namespace Controller.Tests
         private int Count(string sql) { return (int)db.ExecuteScalar(sql); }
 
         [Fact]
-        public void CreateProcessDataBase_MakesBothTablesOnce()
+        public void CreateProcessDataBase_MakesBothTablesOnce_AlsoInADatabaseThatExists()
         {
             D_Common common = new D_Common();
             Assert.True(common.CreateProcessDataBase("AMMWS20250101"));
             Assert.Equal(0, Count("select count(*) from AMMWS20250101.dbo.t_MFG_ProcessDataCollection"));
             Assert.Equal(0, Count("select count(*) from AMMWS20250101.dbo.t_MFG_BlenderProcessDataCollection"));
-            Assert.False(common.CreateProcessDataBase("AMMWS20250101"));
+            Assert.True(common.CreateProcessDataBase("AMMWS20250101"));
+
+            db.ExecuteNonQuery("CREATE DATABASE [AMMWS20250701]"); // an earlier run stopped before the tables
+            Assert.True(common.CreateProcessDataBase("AMMWS20250701"));
+            Assert.Equal(0, Count("select count(*) from AMMWS20250701.dbo.t_MFG_BlenderProcessDataCollection"));
         }
 
         [Fact]
