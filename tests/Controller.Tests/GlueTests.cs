@@ -198,8 +198,9 @@ namespace Controller.Tests
 
             machine.UpdateWorkOrder("GWO1", 5);
             Assert.Equal(5, Count("select TargetBatchNum from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));
+            db.ExecuteNonQuery("update t_MFG_WorkOrder set BatchNum=null where WorkOrderNo='GWO1'");
             machine.UpdateWorkOrderSchedule();
-            Assert.Equal(5, machine.ScheduleModels.Last().Batch);
+            Assert.Equal((5, 0), (machine.ScheduleModels.Single().Batch, machine.ScheduleModels[0].TargetBatch));
 
             Assert.False(machine.CanJumpOrderQueue());
             Program.InsertGlueWorkOrder("GWO2");

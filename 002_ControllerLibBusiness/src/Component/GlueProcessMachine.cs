@@ -466,11 +466,11 @@ namespace ControllerLib.Business.Component
                                 SerialNo = serialNo.ToString(),
                                 WorkOrderNo = dr["WorkOrderNo"].ToString(),
                                 FormulaNo = dr["ProductNo"].ToString(),
-                                Batch = dr["TargetBatchNum"] != null ? System.Convert.ToInt32(dr["TargetBatchNum"].ToString()) : 0,
-                                TargetBatch = dr["BatchNum"] != null ? System.Convert.ToInt32(dr["BatchNum"].ToString()) : 0,
-                                OrderState = dr["OrderState"] != null ? System.Convert.ToInt32(dr["OrderState"].ToString()) : 0,
-                                OrderWeight = dr["OrderWeight"] != null ? (decimal)double.Parse(dr["OrderWeight"].ToString()) : 0,
-                                FinishWeight = dr["FinishWeight"] != null ? (decimal)double.Parse(dr["FinishWeight"].ToString()) : 0,
+                                Batch = dr["TargetBatchNum"] != DBNull.Value ? System.Convert.ToInt32(dr["TargetBatchNum"].ToString()) : 0,
+                                TargetBatch = dr["BatchNum"] != DBNull.Value ? System.Convert.ToInt32(dr["BatchNum"].ToString()) : 0,
+                                OrderState = dr["OrderState"] != DBNull.Value ? System.Convert.ToInt32(dr["OrderState"].ToString()) : 0,
+                                OrderWeight = dr["OrderWeight"] != DBNull.Value ? (decimal)double.Parse(dr["OrderWeight"].ToString()) : 0,
+                                FinishWeight = dr["FinishWeight"] != DBNull.Value ? (decimal)double.Parse(dr["FinishWeight"].ToString()) : 0,
                                 LineNo = dr["LineID"].ToString(),
                                 LotNo = dr["LotNo"].ToString()
                             };
