@@ -138,7 +138,8 @@ namespace Controller.Tests
             Assert.Equal(1, Count("select count(*) from t_MFG_WorkOrderCompletion where WorkOrderNo='GWO1' and Batch=1"));
             Assert.Equal(1, Count("select FinishBatchNum from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));
             CompleteSection(2, 2);
-            WaitFor(() => Equals(Node("Glue.Blender.Batch"), 2)); // the blender goes on with the batch
+            Thread.Sleep(200);
+            Assert.Single(Plc.Received, w => w.StartsWith("52 Glue.Blender.WorkOrderNo")); // the blender runs on through the order
             Plc.Set(52, "Glue.SectionComplete", true);
             WaitFor(() => Equals(Node("Glue.Measuring.WorkOrderNo"), "GWO2"));
             Assert.Equal((int)WorkOrderStateEnum.End, Count("select OrderState from t_MFG_WorkOrder where WorkOrderNo='GWO1'"));

@@ -300,7 +300,8 @@ namespace Controller.Tests
             Assert.Equal("W1538", machine.RemoveFirstWorkorder());
             Pulse(50, "Mill1.BatchEnd");
             Assert.Equal(new[] { 3 }, machine.BlenderScheduleWorkOrders.Select(o => o.Batch));
-            WaitFor(() => Equals(Node(51, "Mill2.WorkOrder.Batch"), 2)); // open mill 2 goes on with the batch
+            Thread.Sleep(200);
+            Assert.Single(Plc.Received, w => w.StartsWith("51 Mill2.WorkOrder.WorkOrderNo")); // open mill 2 runs on through the order
 
             Pulse(50, "Mill1.Start");
             machine.BlenderReset();

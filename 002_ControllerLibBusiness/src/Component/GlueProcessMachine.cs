@@ -1410,11 +1410,12 @@ namespace ControllerLib.Business.Component
                 // The blender timeout clock restarts at each section completion, before the
                 // blender work order is compared.
                 dtime = System.DateTime.Now;
-                // Dispose ends the blender's process and clears Blender1.CurrentWorkOrder, so the
-                // blender is restarted with the scale's work order, formula and current batch.
-                Blender1?.Dispose();
+                // The blender keeps running through the sections of its work order. When the
+                // number differs, its process is ended and it is restarted with the scale's work
+                // order, formula and current batch.
                 if (Blender1.CurrentWorkOrder.WorkOrderNo != RubberScaleScan.MeasuringSection.WorkOrderNo)
                 {
+                    Blender1?.Dispose();
                     arrLog = new ArrayList();
                     arrLog.Add("工单" + RubberScaleScan.MeasuringSection.WorkOrderNo + "滤胶机工艺启动");
                     Log.GetIns().WriteReadmeLog(arrLog, LogType.WriteReadmeLog, "Blender1");

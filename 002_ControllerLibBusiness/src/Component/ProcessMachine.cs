@@ -1082,11 +1082,11 @@ namespace ControllerLib.Business.Component
                 {
                     // This timestamp restarts ReadThread's idle countdown for open mill 2.
                     dtime = DateTime.Now;
-                    Blender2?.Dispose();
-                    // Dispose clears open mill 2's order, so it is started again with each
-                    // finished batch and keeps running for the later batches of the order.
+                    // Open mill 2 is restarted only when the order number changes. Later batches
+                    // of the same order keep it running without a restart.
                     if (Blender2.CurrentWorkOrder.WorkOrderNo != woCompleted.WorkOrderNo)
                     {
+                        Blender2?.Dispose();
                         arrLog = new System.Collections.ArrayList();
                         arrLog.Add("工单" + woCompleted.WorkOrderNo + "开炼2工艺启动");
                         Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Process, "Blender2");
