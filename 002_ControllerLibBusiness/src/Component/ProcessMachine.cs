@@ -992,8 +992,8 @@ namespace ControllerLib.Business.Component
         void Blender1_OnStartProcess(BlenderAttribute MixerProperty)
         {
             // Pressing the start button takes the first waiting order only when no order is
-            // already in production. startProcess is called in every case, even when no order was
-            // assigned.
+            // already in production. startProcess is not called when no order is in production
+            // or waiting.
             try
             {
                 arrLog = new System.Collections.ArrayList();
@@ -1036,6 +1036,7 @@ namespace ControllerLib.Business.Component
                         arrLog = new System.Collections.ArrayList();
                         arrLog.Add("工单排程中没有待开炼机1生产的工单");
                         Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.Process, "Blender1");
+                        return;
                     }
                 }
                 Blender1?.startProcess();
