@@ -36,14 +36,10 @@ namespace Example
                 case "glue":
                     Host.Setup(folder);
                     Glue();
-                    // The machine's watcher thread runs for the life of the process.
-                    Environment.Exit(0);
                     return 0;
                 case "mixer":
                     Host.Setup(folder);
                     Mixer();
-                    // Open mill 2's watcher thread runs for the life of the process.
-                    Environment.Exit(0);
                     return 0;
                 case "forms":
                     Host.Setup(folder);
@@ -147,6 +143,7 @@ insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,M
             Console.WriteLine("Order " + machine.listWorkOrders[0].WorkOrderNo + ": " + machine.listWorkOrders[0].WorkOrderProductionEnum + ", measuring section " + machine.RubberScaleScan.MeasuringSection.Section);
             Console.WriteLine("The PLC stand-in received:");
             foreach (string write in PlcStandIn.Current.Received) Console.WriteLine("  " + write);
+            machine.Dispose();
         }
 
         /// <summary>
@@ -190,6 +187,7 @@ insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,Clo
             Console.WriteLine("Mixer: order " + machine.MixerMachine.CurrentWorkOrder.WorkOrderNo + " batch " + machine.MixerMachine.CurrentWorkOrder.CurrentBatch + " of " + machine.MixerMachine.CurrentWorkOrder.Batch);
             Console.WriteLine("The PLC stand-in received:");
             foreach (string write in PlcStandIn.Current.Received) Console.WriteLine("  " + write);
+            machine.Dispose();
         }
 
         /// <summary>Part 003: process samples collected as the mixer does, then the report's curve of that batch.</summary>

@@ -3,9 +3,10 @@
 // task: the caller subscribes right after it returns, well before a connect's network round trip ends.
 // While not connected a new try follows every few seconds. Disconnected is raised when the first try fails
 // or the connection drops, Connected when a try succeeds: each once per change. Publish sends while
-// connected and drops the message silently otherwise.
+// connected and drops the message silently otherwise. Dispose ends the tries and disconnects.
 using System;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using MQTTnet;
 using MQTTnet.Protocol;
@@ -31,6 +32,7 @@ namespace ICMQTT
         private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(3);
         private readonly IMqttClient client = new MqttClientFactory().CreateMqttClient();
         private readonly MqttClientOptions mqttOptions;
+        private readonly CancellationTokenSource stop = new CancellationTokenSource();
 
         public ICClient(ClientOptions options)
         {
@@ -42,11 +44,11 @@ namespace ICMQTT
             Task.Run(KeepConnectedAsync);
         }
 
-        // Every RetryDelay, for the life of the process: connects when not connected, and reports each change.
+        // Every RetryDelay, until Dispose: connects when not connected, and reports each change.
         private async Task KeepConnectedAsync()
         {
             bool? wasConnected = null;
-            while (true)
+            while (!stop.IsCancellationRequested)
             {
                 if (!client.IsConnected)
                 {
@@ -58,8 +60,14 @@ namespace ICMQTT
                     wasConnected = isConnected;
                     try { (isConnected ? Connected : Disconnected)?.Invoke(); } catch (Exception) { }
                 }
-                await Task.Delay(RetryDelay);
+                try { await Task.Delay(RetryDelay, stop.Token); } catch (OperationCanceledException) { }
             }
+            try { await client.DisconnectAsync(); } catch (Exception) { }
+        }
+
+        public void Dispose()
+        {
+            stop.Cancel();
         }
 
         public void Publish(string topic, string payload, MqttQualityOfServiceLevel qos)

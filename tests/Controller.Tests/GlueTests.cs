@@ -234,7 +234,7 @@ namespace Controller.Tests
         }
 
         [Fact]
-        public void Watcher_EndsTheBlenderProcessWhenIdle_OrWhenBaseDataChangedWithoutPackaging()
+        public void Watcher_EndsTheBlenderProcessWhenIdle_OrWhenBaseDataChangedWithoutPackaging_DisposeStopsTheMachine()
         {
             settings.systemConfig["Blender1Completed"] = "1";
             string table = new ControllerDAL.WorkOrderProcess().DbName + ".dbo.t_MFG_BlenderProcessDataCollection";
@@ -258,6 +258,15 @@ namespace Controller.Tests
             WaitFor(() => Equals(new DB().ExecuteScalar("select DataChangeGUID from t_BAS_BasicDataChange2"), "G2"), 12);
             Plc.Set(52, "Glue.Temp", 82.5);
             Assert.Equal(0, (int)new DB().ExecuteScalar("select count(*) from " + table));
+
+            Thread watcher = (Thread)typeof(GlueProcessMachine).GetField("thread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(machine);
+            Assert.True(watcher.IsBackground);
+            machine.Dispose();
+            Assert.True(watcher.Join(1000));
+            Plc.Received.Clear();
+            Plc.Set(52, "Glue.SectionComplete", true);
+            Thread.Sleep(200);
+            Assert.Empty(Plc.Received);
         }
     }
 }

@@ -376,6 +376,11 @@ namespace Controller.Tests
                 WaitFor(() => Topic("ProcessRealTime").Contains("\"ActTemp\":88.5") && Topic("MixerState").Contains("\"TopRamUpEnough\":true") && Topic("CurrentProductions") != "", 10);
                 Assert.Contains("\"SetSpeed\":40.0", Topic("ProcessRealTime"));
                 Assert.Equal("{\"CurrentSection\":1,\"CurrentBatch\":1,\"WorkOrderNo\":\"MWO1\",\"Batch\":3,\"FormulaName\":\"Tread master\",\"FormulaNo\":\"MT-01\"}", Topic("CurrentProductions"));
+                machine.Dispose();
+                Thread.Sleep(1200);
+                lock (received) received.Clear();
+                Thread.Sleep(2000);
+                lock (received) Assert.Empty(received); // nothing is published after Dispose
                 await subscriber.DisconnectAsync();
 
                 Create("SendMQTT=true", "MQTTPort=1");
@@ -404,7 +409,10 @@ namespace Controller.Tests
             Assert.Equal(("Add", "Time"), (machine.MixerMachine.ProcessSteps.Rows[0]["ProcessMassage"], machine.MixerMachine.ProcessSteps.Rows[0]["ConditionMassage"]));
             Assert.Equal("Door (en)", machine.AlarmMsg.AlarmLists.Single().AlarmNote);
 
+            var watcher = (Thread)typeof(ProcessMachine).GetField("thread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(machine);
+            Assert.True(watcher.IsBackground);
             machine.Dispose();
+            Assert.True(watcher.Join(1000)); // open mill 2's watcher ends
             Plc.Received.Clear();
             Plc.Set(10, "Mixer.ActTemp", 90);
             Assert.Equal(0, machine.MixerMachine.MixerProperty.ActTemp);

@@ -48,6 +48,7 @@ namespace ControllerLib.Business.Component
         Server BlenderMachineOpcServer;
 
         Thread thread;
+        ManualResetEvent threadStop = new ManualResetEvent(false);
 
         Object lockStart = new object();
         Object HandshakeSubscription = new object();
@@ -125,9 +126,10 @@ namespace ControllerLib.Business.Component
                 // The database creation and the blender watcher thread start last, after the scan
                 // and blender objects exist, because the thread reads Blender1 on its first pass.
                 CreateProcessDataBase();
-                // The thread is a foreground thread with an endless loop, so it keeps the process
-                // alive unless it is stopped elsewhere.
+                // The thread is a background thread, so it does not keep the process alive, and
+                // Dispose ends its loop.
                 thread = new Thread(new ParameterizedThreadStart(ReadThread));
+                thread.IsBackground = true;
                 thread.Start();
             }
             catch (Exception ex)
@@ -1590,14 +1592,14 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                // The loop never exits. Each pass sleeps 10 s first, so blender completion is
+                // The loop runs until Dispose. Each pass waits 10 s first, so blender completion is
                 // detected up to about 10 s late, and an exception in a pass is logged without
                 // ending the loop.
                 while (true)
                 {
                     try
                     {
-                        Thread.Sleep(10000);
+                        if (threadStop.WaitOne(10000)) break;
                         TestDBConn();
 
                         if (!string.IsNullOrEmpty(Blender1.CurrentWorkOrder.WorkOrderNo))
@@ -1645,17 +1647,20 @@ namespace ControllerLib.Business.Component
         #region IDispose资源
 
         /// <summary>
-        /// Only the machine OPC session is disposed here. The system session and the watcher thread
-        /// are left running.
+        /// The watcher thread ends, and the sessions of the machine, the scan and the blender are
+        /// disposed. The system session is left running.
         /// </summary>
         public override void Dispose()
         {
             try
             {
+                threadStop.Set();
                 if (MachineOpcuaSession != null)
                 {
                     MachineOpcuaSession.Dispose();
                 }
+                RubberScaleScan?.OpcuaSession.Dispose();
+                Blender1?.OpcuaSession.Dispose();
             }
             catch (Exception ex)
             {

@@ -38,6 +38,7 @@ namespace ControllerLib.Business.Component
         /// 开炼机2 线程
         /// </summary>
         System.Threading.Thread thread = null;
+        System.Threading.ManualResetEvent threadStop = new System.Threading.ManualResetEvent(false);
         DateTime dtime = new DateTime();
         bool isAdd01 = false; //1.1 创建一次
         bool isAdd07 = false; //7.1 创建一次
@@ -129,8 +130,9 @@ namespace ControllerLib.Business.Component
 
                     //开启Blender2线程，判断其下是否停止生产
                     thread = new System.Threading.Thread(ReadThread);
-                    // The thread is started without IsBackground, so it is a foreground thread.
-                    // Its endless loop keeps the process alive until the thread is aborted.
+                    // The thread is a background thread, so it does not keep the process alive,
+                    // and Dispose ends its loop.
+                    thread.IsBackground = true;
                     thread.Start();
                 }
 
@@ -660,8 +662,8 @@ namespace ControllerLib.Business.Component
             try
             {
                 if (icmqttRealTime == null) return;
-                // The task loops forever at roughly one round per second. Each Send method catches
-                // its own errors, so a single failed publish does not end the loop.
+                // The task loops at roughly one round per second until Dispose. Each Send method
+                // catches its own errors, so a single failed publish does not end the loop.
                 Task TCStoRealTime = new Task(() =>
                  {
                      try
@@ -672,7 +674,7 @@ namespace ControllerLib.Business.Component
                              SendMixerCurrentProduction();
                              SendMixerProcessRealTime();
                              SendMixerState();
-                             System.Threading.Thread.Sleep(1000);
+                             if (threadStop.WaitOne(1000)) break;
                          }
                      }
                      catch (Exception ex)
@@ -1160,8 +1162,8 @@ namespace ControllerLib.Business.Component
         /// <param name="obj"></param>
         private void ReadThread(object obj)
         {
-            // Checks every 10 seconds whether open mill 2 should stop. The inner try keeps the
-            // loop running after an error.
+            // Checks every 10 seconds, until Dispose, whether open mill 2 should stop. The inner
+            // try keeps the loop running after an error.
             try
             {
                 try
@@ -1170,7 +1172,7 @@ namespace ControllerLib.Business.Component
                     {
                         try
                         {
-                            System.Threading.Thread.Sleep(10000);
+                            if (threadStop.WaitOne(10000)) break;
                             // Nothing is checked while open mill 2 has no order.
                             if (!string.IsNullOrEmpty(Blender2.CurrentWorkOrder.WorkOrderNo))
                             {
@@ -1371,8 +1373,10 @@ namespace ControllerLib.Business.Component
         {
             try
             {
-                // The base is disposed first. Each device's OPC UA session is then closed only if
-                // it exists.
+                // Open mill 2's watcher, the publish task and the MQTT client stop, the base is
+                // disposed, and each device's OPC UA session is then closed only if it exists.
+                threadStop.Set();
+                icmqttRealTime?.Dispose();
                 base.Dispose();
                 if (MixerMachine != null && MixerMachine.OpcuaSession != null)
                 {
