@@ -10,7 +10,7 @@ namespace Example
 {
     /// <summary>
     /// The host's part, done once before the libraries are called: register the SQL Server
-    /// provider (here the stand-in of stubs/), make the databases from 001_ControllerDAL/sql in a
+    /// provider (here the stand-in of stubs/), make the databases from ControllerDAL/sql in a
     /// data folder and set the connection strings.
     /// </summary>
     public static class Host
