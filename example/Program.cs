@@ -15,7 +15,7 @@ using FormSystem.DAL.Forms;
 namespace Example
 {
     /// <summary>
-    /// Starts one part of the controller as its host program would:
+    /// Starts one library of the controller as its host program would:
     ///   dotnet run --project example -- dal
     ///   dotnet run --project example -- glue
     ///   dotnet run --project example -- mixer
@@ -25,9 +25,9 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            string part = args.Length > 0 ? args[0] : "";
+            string example = args.Length > 0 ? args[0] : "";
             string folder = Path.Combine(Path.GetTempPath(), "controller-example");
-            switch (part)
+            switch (example)
             {
                 case "dal":
                     Host.Setup(folder);
@@ -62,7 +62,7 @@ namespace Example
             }
         }
 
-        /// <summary>Part 001: base data, barcodes, alarms and a mixer process on data inserted here.</summary>
+        /// <summary>The data layer: base data, barcodes, alarms and a mixer process on data inserted here.</summary>
         private static void Dal()
         {
             DB db = new DB();
@@ -124,7 +124,7 @@ insert into t_MFG_FormulaDetail(FormulaGUID,MachineID,ScaleNo,Section,Interval,M
             return new GlueProcessMachine(settings.systemConfig, settings.OpcServers, new List<RedisService.DeviceItem.DeviceService>(), settings.AlarmLanguage, new Dictionary<string, Hashtable>());
         }
 
-        /// <summary>Part 002, glue line: the real GlueProcessMachine on the PLC stand-in.</summary>
+        /// <summary>The glue line: the real GlueProcessMachine on the PLC stand-in.</summary>
         private static void Glue()
         {
             InsertGlueFormula();
@@ -175,7 +175,7 @@ insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,Clo
             return new ProcessMachine(settings.systemConfig, settings.OpcServers, new List<RedisService.DeviceItem.DeviceService>(), settings.AlarmLanguage, LanguageDic ?? new Dictionary<string, Hashtable>());
         }
 
-        /// <summary>Part 002, mixer line: the real ProcessMachine on the PLC stand-in, MQTT to the broker on this machine.</summary>
+        /// <summary>The mixer line: the real ProcessMachine on the PLC stand-in, MQTT to the broker on this machine.</summary>
         private static void Mixer()
         {
             InsertMixerFormula();
@@ -190,7 +190,7 @@ insert into t_MFG_WorkOrderProcess(WorkOrderNo,SN,StepNo,ConfigCode,ActionID,Clo
             machine.Dispose();
         }
 
-        /// <summary>Part 003: process samples collected as the mixer does, then the report's curve of that batch.</summary>
+        /// <summary>The report layer: process samples collected as the mixer does, then the report's curve of that batch.</summary>
         private static void Forms(string folder)
         {
             WorkOrderProcess process = new WorkOrderProcess();

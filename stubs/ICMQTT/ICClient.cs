@@ -1,4 +1,4 @@
-// REPLACEMENT of the maker's MQTT wrapper ICMQTT (not served), with only the members that part 002 calls,
+// REPLACEMENT of the maker's MQTT wrapper ICMQTT (not served), with only the members that the business layer calls,
 // handing on to MQTTnet. It is not the project's code. The constructor starts connecting on a background
 // task: the caller subscribes right after it returns, well before a connect's network round trip ends.
 // While not connected a new try follows every few seconds. Disconnected is raised when the first try fails

@@ -1,5 +1,5 @@
 // REPLACEMENT of the maker's PLC communication library Opc.Ua.Reference.Client (not served), with only the
-// members that part 002 calls, and STAND-IN of the PLCs themselves: PlcStandIn keeps each server's items in
+// members that the business layer calls, and STAND-IN of the PLCs themselves: PlcStandIn keeps each server's items in
 // memory. It is not the project's code. A session "connects" at once; a group write sets the items and
 // completes with ResultID true (or false when the PLC was told to refuse it); a subscription delivers the
 // current values, then every change. Tests and runs play the PLC with PlcStandIn.Current.Set(...).

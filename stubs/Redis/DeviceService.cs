@@ -1,4 +1,4 @@
-// STAND-IN for the maker's RedisService library: DeviceService is only handed along by part 002.
+// STAND-IN for the maker's RedisService library: DeviceService is only handed along by the business layer.
 namespace RedisService.DeviceItem
 {
     public class DeviceService

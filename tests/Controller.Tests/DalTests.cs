@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Controller.Tests
 {
-    /// <summary>Part 001 on the SQL Server stand-in, set up as the example host does.</summary>
+    /// <summary>The data layer on the SQL Server stand-in, set up as the example host does.</summary>
     public class DalTests
     {
         private readonly DB db;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Controller.Tests
 {
-    /// <summary>Part 003's report queries on the SQL Server stand-in and on MariaDB.</summary>
+    /// <summary>The report layer's queries on the SQL Server stand-in and on MariaDB.</summary>
     public class FormsTests
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "controller-tests", Guid.NewGuid().ToString("N"));

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Controller.Tests
 {
-    /// <summary>Part 002, glue line: GlueProcessMachine as the example creates it; the test plays the PLC.</summary>
+    /// <summary>The glue line: GlueProcessMachine as the example creates it; the test plays the PLC.</summary>
     public class GlueTests
     {
         private readonly DB db;

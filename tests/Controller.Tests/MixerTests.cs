@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Controller.Tests
 {
-    /// <summary>Part 002, mixer line: ProcessMachine as the example creates it; the test plays the PLCs.</summary>
+    /// <summary>The mixer line: ProcessMachine as the example creates it; the test plays the PLCs.</summary>
     public class MixerTests
     {
         private readonly DB db;
