@@ -147,14 +147,14 @@ namespace FormSystem.DAL.Forms
             try
             {
                 //增加参数"取消组合控制"
-                string g = "A";
+                string configGroup = "A";
                 string filterConditions = "";
                 // With high-mixer control on, process types 26 and 27 are excluded and the config
                 // join uses an empty group instead of 'A'. Only the XML word-bank, non-integrated
                 // branch reads these two values.
                 if (Mtd.UseHighMixerControl)
                 {
-                    g = "";
+                    configGroup = "";
                     filterConditions = " and ProcessType not in ('26','27')";
                 }
 
@@ -184,19 +184,19 @@ namespace FormSystem.DAL.Forms
                             d_WordBank_XML._ReadXmlToDtMultiWordBank(Mtd.filePathWordBank, ref dtMultiLanguageWordBank);
                         }
 
-                        var aa = from p in dt1.AsEnumerable()
-                                 join w in dtMultiLanguageWordBank.AsEnumerable() on p.Field<string>("LanguageWordCode") equals w.Field<string>("WordCode")
-                                 where w.Field<string>("LanguageCode").Trim() == Mtd.Language.Trim()
-                                 select new
-                                 {
-                                     ConfigSN = p.Field<string>("ConfigSN"),
-                                     LanguageText = w.Field<string>("LanguageText")
-                                 };
+                        var configTexts = from p in dt1.AsEnumerable()
+                                          join w in dtMultiLanguageWordBank.AsEnumerable() on p.Field<string>("LanguageWordCode") equals w.Field<string>("WordCode")
+                                          where w.Field<string>("LanguageCode").Trim() == Mtd.Language.Trim()
+                                          select new
+                                          {
+                                              ConfigSN = p.Field<string>("ConfigSN"),
+                                              LanguageText = w.Field<string>("LanguageText")
+                                          };
 
                         dt = new DataTable();
                         dt.Columns.Add("ConfigSN");
                         dt.Columns.Add("LanguageText");
-                        aa.ToList().ForEach(q => dt.Rows.Add(
+                        configTexts.ToList().ForEach(q => dt.Rows.Add(
                             new object[]
                             {
                                 q.ConfigSN,
@@ -214,16 +214,14 @@ namespace FormSystem.DAL.Forms
                     // This is an inner join, so samples whose ProcessType has no translated config
                     // row are dropped from the curve. The left joins on the SQL Server paths keep
                     // those samples instead.
-                    var Values_02 = from L in t_mfg_processdatacollection.AsEnumerable()
-                                    join R in dt.AsEnumerable() on L.Field<int>("ProcessType") equals int.Parse(R.Field<string>("ConfigSN"))
-                                    select new
-                                    {
-                                        t_mfg_processdatacollection = L.Field<string>("AttributeValue"),
-                                        t_mfg_processdatacollection_CreateTime = L.Field<DateTime>("CreateTime"),
-                                        dt1_ConfigSN = R.Field<string>("LanguageText"),
-                                    };
-
-                    int Data_Coun = Values_02.ToList().Count;
+                    var samples = from L in t_mfg_processdatacollection.AsEnumerable()
+                                  join R in dt.AsEnumerable() on L.Field<int>("ProcessType") equals int.Parse(R.Field<string>("ConfigSN"))
+                                  select new
+                                  {
+                                      AttributeValue = L.Field<string>("AttributeValue"),
+                                      CreateTime = L.Field<DateTime>("CreateTime"),
+                                      ProcessName = R.Field<string>("LanguageText"),
+                                  };
 
                     DataTable RTDataTable = new DataTable();
                     RTDataTable.Columns.Add("XValues", typeof(int));
@@ -232,19 +230,19 @@ namespace FormSystem.DAL.Forms
                     RTDataTable.Columns.Add("ProcessName", typeof(string));
 
                     // When there are no matches, the four-column table is returned with no rows.
-                    if (Values_02.ToList().Count > 0)
+                    if (samples.ToList().Count > 0)
                     {
                         int valueIndex = 0;
-                        foreach (var R in Values_02.ToList())
+                        foreach (var R in samples.ToList())
                         {
                             DataRow sdr = RTDataTable.NewRow();
                             sdr["XValues"] = valueIndex;
                             // decimal.Parse uses the current culture and throws on an
                             // AttributeValue that is not numeric. That exception aborts the whole
                             // curve.
-                            sdr["YValues"] = decimal.Parse(R.t_mfg_processdatacollection);
-                            sdr["XTimes"] = R.t_mfg_processdatacollection_CreateTime;
-                            sdr["ProcessName"] = R.dt1_ConfigSN;
+                            sdr["YValues"] = decimal.Parse(R.AttributeValue);
+                            sdr["XTimes"] = R.CreateTime;
+                            sdr["ProcessName"] = R.ProcessName;
                             RTDataTable.Rows.Add(sdr);
                             valueIndex += 1;
                         }
@@ -287,12 +285,12 @@ namespace FormSystem.DAL.Forms
                             // before the query joins it. Querying a missing database would fail
                             // the whole batch of statements.
                             sbSQL.Append("select count(name) ct from sys.sysdatabases where name='" + Mtd.getPreDbName(dateS) + "'");
-                            int dtpre = int.Parse(db.ExecuteScalar(sbSQL.ToString()).ToString());
+                            int preDbCount = int.Parse(db.ExecuteScalar(sbSQL.ToString()).ToString());
                             // When the earlier database exists, presql and postsql each end with
                             // "union", so they are prefixed to the current-database selects. That
                             // yields one series spanning both databases. Plain union also drops
                             // rows that are identical across the two sources.
-                            if (dtpre > 0)
+                            if (preDbCount > 0)
                             {
                                 //单挑历史库语句
                                 sbSQL.Clear();
@@ -305,7 +303,7 @@ namespace FormSystem.DAL.Forms
                                 sbSQL.Clear();
                                 sbSQL.AppendLine("   select t1.ID, t1.CreateTime, t1.AttributeValue, t1.ProcessType, t2.LanguageWordCode");
                                 sbSQL.AppendLine("  from " + Mtd.getPreDbName(dateS) + ".dbo.[t_MFG_ProcessDataCollection] t1");
-                                sbSQL.AppendLine("  left join AMMWS.dbo.[t_MFG_ProcessConfig] t2 on t1.ProcessType= t2.ConfigSN and t2.ConfigGroup= '" + g + "'");
+                                sbSQL.AppendLine("  left join AMMWS.dbo.[t_MFG_ProcessConfig] t2 on t1.ProcessType= t2.ConfigSN and t2.ConfigGroup= '" + configGroup + "'");
                                 sbSQL.AppendLine("  WHERE [WorkOrderNo] = '" + WorkOrderNo + "' and[Batch] = " + Batch + " and[AttributeID] = '" + sAttributeID + "'");
                                 sbSQL.AppendLine("  " + filterConditions + "");
                                 sbSQL.AppendLine("   union");
@@ -335,7 +333,7 @@ namespace FormSystem.DAL.Forms
                             sbSQL.AppendLine("  " + postsql);
                             sbSQL.AppendLine("   select t1.ID, t1.CreateTime, t1.AttributeValue, t1.ProcessType, t2.LanguageWordCode");
                             sbSQL.AppendLine("  from " + Mtd.getDbName(dateS) + ".dbo.[t_MFG_ProcessDataCollection] t1");
-                            sbSQL.AppendLine("  left join AMMWS.dbo.[t_MFG_ProcessConfig] t2 on t1.ProcessType= t2.ConfigSN and t2.ConfigGroup= '" + g + "'");
+                            sbSQL.AppendLine("  left join AMMWS.dbo.[t_MFG_ProcessConfig] t2 on t1.ProcessType= t2.ConfigSN and t2.ConfigGroup= '" + configGroup + "'");
                             sbSQL.AppendLine("  WHERE [WorkOrderNo] = '" + WorkOrderNo + "' and[Batch] = " + Batch + " and[AttributeID] = '" + sAttributeID + "'");
                             sbSQL.AppendLine("  " + filterConditions + "");
                             sbSQL.AppendLine(" ) b");
@@ -437,8 +435,6 @@ namespace FormSystem.DAL.Forms
         {
             try
             {
-                //多语言
-                string sLanguageName = Mtd.Language;
                 StringBuilder sbSQL = new StringBuilder();
                 WorkOrderNo = SqlText(WorkOrderNo);
                 Batch = SqlNumber(Batch);
@@ -518,8 +514,6 @@ namespace FormSystem.DAL.Forms
         {
             try
             {
-                //多语言
-                string sLanguageName = Mtd.Language;
                 StringBuilder sbSQL = new StringBuilder();
                 WorkOrderNo = SqlText(WorkOrderNo);
                 Batch = SqlNumber(Batch);
@@ -584,8 +578,6 @@ namespace FormSystem.DAL.Forms
         {
             try
             {
-                //多语言
-                string sLanguageName = Mtd.Language;
                 StringBuilder sbSQL = new StringBuilder();
                 sAttributeID = SqlText(sAttributeID);
                 WorkOrderNo = SqlText(WorkOrderNo);
@@ -616,7 +608,7 @@ namespace FormSystem.DAL.Forms
                 sbSQL.Clear();
                 sbSQL.Append("select count(name) ct from sys.sysdatabases where name='" + Mtd.getPreDbName(dateS) + "'");
                 // ExecuteScalar on count() always yields a row, so the parse sees a number.
-                int dtpre = int.Parse(db.ExecuteScalar(sbSQL.ToString()).ToString());
+                int preDbCount = int.Parse(db.ExecuteScalar(sbSQL.ToString()).ToString());
 
                 // This runs after the date lookups, so they use batch 1 while the curve queries
                 // use batch 0.
@@ -625,7 +617,7 @@ namespace FormSystem.DAL.Forms
                     Batch = "0";
                 }
 
-                if (dtpre > 0)
+                if (preDbCount > 0)
                 {
                     //单挑历史库语句
                     sbSQL.Clear();
@@ -664,9 +656,7 @@ namespace FormSystem.DAL.Forms
                 sbSQL.AppendLine(" ) b");
 
                 // Unlike the process curve, the blender result has no ProcessName column.
-                DataTable dt = db.ExecuteDataTable(sbSQL.ToString());
-
-                return dt;
+                return db.ExecuteDataTable(sbSQL.ToString());
             }
             catch
             {
