@@ -175,14 +175,14 @@ namespace ControllerLib.Business.Component
         void MixerMachine_OnReceiveData(MixerAttribute MixerProperty)
         {
             // Runs when the mixer finishes a batch. The order is fixed: record the finished batch
-            // (state 1), then give open mill 1 its order using the batch number before it is
+            // (MixerComplete), then give open mill 1 its order using the batch number before it is
             // increased, and only then advance the batch.
             try
             {     //加上工艺结束之后的判断 
                 ControllerModel.WorkOrderCompletionModel woCompleted = new WorkOrderCompletionModel();
                 woCompleted.WorkOrderNo = MixerMachine.CurrentWorkOrder.WorkOrderNo;
                 woCompleted.Batch = MixerMachine.CurrentWorkOrder.CurrentBatch;
-                UpdateWorkOrderCompletionState(woCompleted, 1);
+                UpdateWorkOrderCompletionState(woCompleted, WorkOrderBatchStateEnum.MixerComplete);
 
                 arrLog = new System.Collections.ArrayList();
                 arrLog.Add(string.Format("密炼工艺结束，开始开炼工艺{0},{1}", MixerMachine.CurrentWorkOrder.WorkOrderNo, MixerMachine.CurrentWorkOrder.CurrentBatch));
@@ -192,13 +192,13 @@ namespace ControllerLib.Business.Component
                 GetBlenderWorkOrder(MixerMachine.CurrentWorkOrder.WorkOrderNo, MixerMachine.CurrentWorkOrder.CurrentBatch);
 
                 //搅拌机记录继续生产
-                short ct = (short)1;
+                short nextFlag = 1;
                 // Example: at batch 5 of 5 the order is disposed and flag 3 (stop) is written. At
                 // batch 2 of 5 the batch becomes 3 and flag 1 (continue) is written.
                 if (MixerMachine.CurrentWorkOrder.CurrentBatch >= MixerMachine.CurrentWorkOrder.Batch)
                 {
                     MixerMachine.CurrentWorkOrder.Dispose();
-                    ct = (short)3; //停止生产
+                    nextFlag = 3; //停止生产
                 }
                 else
                 {
@@ -208,7 +208,7 @@ namespace ControllerLib.Business.Component
                     MixerMachine.RefreshCurrentBatchProcess(false);
                 }
 
-                MixerMachine.NextFlagWrite(ct);
+                MixerMachine.NextFlagWrite(nextFlag);
             }
             catch (Exception ex)
             {
@@ -600,8 +600,6 @@ namespace ControllerLib.Business.Component
                         //6.1日把下一个生产库创建好，库以7.1和1.1做为分界线
 
                         DateTime DateNow = System.DateTime.Now;
-                        DateTime dt1 = new System.DateTime(DateNow.Year, 1, 1);
-                        DateTime dt7 = new System.DateTime(DateNow.Year, 7, 1);
 
                         // Example: on 15 Dec 2024 this branch creates AMMWS20250101, and the check
                         // below creates AMMWS20240701. On 10 Mar 2024 only AMMWS20240101 is
@@ -1074,10 +1072,10 @@ namespace ControllerLib.Business.Component
                 woCompleted.Batch = wo.Batch;
                 woCompleted.FormulaNo = wo.FormulaNo;
                 woCompleted.FormulaName = wo.FormulaName;
-                UpdateWorkOrderCompletionState(woCompleted,2);
+                UpdateWorkOrderCompletionState(woCompleted, WorkOrderBatchStateEnum.Blender1Complete);
 
                 // The finished batch leaves the schedule list once its completion has been
-                // recorded with state 2.
+                // recorded as Blender1Complete.
                 listBlenderWorkOrders.Remove(wo);
                 Blender1?.Dispose();
 
@@ -1343,9 +1341,9 @@ namespace ControllerLib.Business.Component
                             ControllerModel.WorkOrderCompletionModel woCompleted = new WorkOrderCompletionModel();
                             woCompleted.WorkOrderNo = wo.WorkOrderNo;
                             woCompleted.Batch = wo.Batch;
-                            // The removed order is recorded with completion state 2, the same
+                            // The removed order is recorded as Blender1Complete, the same
                             // state used for a finished batch on open mill 1.
-                            UpdateWorkOrderCompletionState(woCompleted, 2);
+                            UpdateWorkOrderCompletionState(woCompleted, WorkOrderBatchStateEnum.Blender1Complete);
                             //移除表
                             listBlenderWorkOrders.Remove(wo);
                             return "W1539";

@@ -93,18 +93,18 @@ namespace ControllerLib.Business.Component
         }
 
         /// <summary>
-        /// 工单批次状态 (WorkOrderBatchStateEnum: 1 mixer done, 2 open mill 1 done): stored with the batch's
+        /// 工单批次状态 (MixerComplete or Blender1Complete): stored with the batch's
         /// completion and set on its open-mill order. After the mixer the order works on the next batch.
         /// </summary>
-        protected void UpdateWorkOrderCompletionState(WorkOrderCompletionModel workOrderCompletionModel, int BatchState)
+        protected void UpdateWorkOrderCompletionState(WorkOrderCompletionModel workOrderCompletionModel, WorkOrderBatchStateEnum BatchState)
         {
             try
             {
-                dboWorkOrder.UpdateWorkOrderCompletionState(workOrderCompletionModel, BatchState);
+                dboWorkOrder.UpdateWorkOrderCompletionState(workOrderCompletionModel, (int)BatchState);
                 BlenderWorkOrderModel wo = listBlenderWorkOrders.FirstOrDefault(w => w.WorkOrderNo == workOrderCompletionModel.WorkOrderNo && w.Batch == workOrderCompletionModel.Batch);
-                if (wo != null) wo.WorkOrderBatchStateEnum = (WorkOrderBatchStateEnum)BatchState;
+                if (wo != null) wo.WorkOrderBatchStateEnum = BatchState;
                 WorkOrderModel order = listWorkOrders.FirstOrDefault(w => w.WorkOrderNo == workOrderCompletionModel.WorkOrderNo);
-                if (BatchState == (int)WorkOrderBatchStateEnum.MixerComplete && order != null && workOrderCompletionModel.Batch < order.Batch)
+                if (BatchState == WorkOrderBatchStateEnum.MixerComplete && order != null && workOrderCompletionModel.Batch < order.Batch)
                     OnWorkOrderBatchChange(order.WorkOrderNo, workOrderCompletionModel.Batch + 1, false);
             }
             catch (Exception ex)
