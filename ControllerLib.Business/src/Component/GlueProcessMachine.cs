@@ -79,7 +79,7 @@ namespace ControllerLib.Business.Component
                 // The system server is selected as number 1000 and the machine server as number 52
                 // of the configured comm type. The machine server is dereferenced without a null
                 // check, so a missing entry aborts the constructor into the catch.
-                MachineZJServer = OpcServers.Where(nn => nn.Num == 1000).FirstOrDefault();
+                MachineZJServer = OpcServers.Where(nn => nn.Num == (int)ScaleTypeEnum.ServerPC).FirstOrDefault();
                 SystemZJConfig = new ZJConfig(MachineZJServer);
                 MachineSystemSession = new ZJSession(SystemZJConfig, MachineZJServer);
                 MachineSystemSession.ConnectComplete += MachineSystemSession_ConnectComplete;
@@ -576,7 +576,7 @@ namespace ControllerLib.Business.Component
                             // The batch change is only raised when the scale's current batch runs
                             // ahead of the work order. It fires once per new batch, not once per
                             // section.
-                            if (workOrderModel.ScaleFormulaModels.Where(ft => ft.ScaleType > 0).Count() > 0)
+                            if (workOrderModel.ScaleFormulaModels.Where(ft => ft.ScaleType > ScaleTypeEnum.RubberScale).Count() > 0)
                             {
                                 if (scaleFormulaModel.CurrentBatch > workOrderModel.CurrentBatch)
                                 {
@@ -748,7 +748,7 @@ namespace ControllerLib.Business.Component
             try
             {
                 var workOrderModel = listWorkOrders.Where(wps => wps.WorkOrderProductionEnum == WorkOrderProductionEnum.InProduction).FirstOrDefault();
-                if (workOrderModel != null && workOrderModel.ScaleFormulaModels != null && workOrderModel.ScaleFormulaModels.Where(ft => ft.ScaleType > 0).Count() > 0)
+                if (workOrderModel != null && workOrderModel.ScaleFormulaModels != null && workOrderModel.ScaleFormulaModels.Where(ft => ft.ScaleType > ScaleTypeEnum.RubberScale).Count() > 0)
                 {
                     CurrentWorkOrder.WorkOrderNo = workOrderModel.WorkOrderNo;
                     CurrentWorkOrder.LotNo = workOrderModel.LotNo;
@@ -772,7 +772,7 @@ namespace ControllerLib.Business.Component
 
         /// <summary>
         /// The rubber scale is marked as metering ended first. The work order is only closed once
-        /// every batch is done and no section discharge is still at 0 or Discharging.
+        /// every batch is done and no section discharge is still WaitingDischarge or Discharging.
         /// </summary>
         public override void WorkOrderEnd(bool HostScale, string WorkOrderNo)
         {
@@ -787,13 +787,13 @@ namespace ControllerLib.Business.Component
                         rubberworkOrderModel.MeteringEnd = true;
                     }
                 }
-                if (workOrderModel != null && workOrderModel.ScaleFormulaModels != null && workOrderModel.ScaleFormulaModels.Where(st => st.ScaleType != 0).Count() > 0)
+                if (workOrderModel != null && workOrderModel.ScaleFormulaModels != null && workOrderModel.ScaleFormulaModels.Where(st => st.ScaleType != ScaleTypeEnum.RubberScale).Count() > 0)
                 {
                     if (workOrderModel.CurrentBatch >= workOrderModel.TargetBatch)
                     {
-                        // This is a non-short-circuit OR. It counts discharges whose status is 0
+                        // This is a non-short-circuit OR. It counts discharges that are WaitingDischarge
                         // or Discharging, and any such discharge keeps the work order open.
-                        if (workOrderModel.SectionDischarges.Where(kr => (int)kr.SectionDischargeStatus == 0 | kr.SectionDischargeStatus == SectionDischargeEnum.Discharging).Count() == 0)
+                        if (workOrderModel.SectionDischarges.Where(kr => kr.SectionDischargeStatus == SectionDischargeEnum.WaitingDischarge | kr.SectionDischargeStatus == SectionDischargeEnum.Discharging).Count() == 0)
                         {
                             OnUpdateWorkOrderState(workOrderModel.WorkOrderNo, workOrderModel.TargetBatch < workOrderModel.Batch ? (int)WorkOrderStateEnum.StopProduction : (int)WorkOrderStateEnum.End);
                             // Removal is by the WorkOrderNo argument, not by the in-production
@@ -805,8 +805,8 @@ namespace ControllerLib.Business.Component
                 }
                 else
                 {
-                    // This path runs when no scale has a nonzero type, and it closes the work
-                    // order with no batch or discharge check.
+                    // This path runs when the order has no scale other than the rubber scale, and it
+                    // closes the work order with no batch or discharge check.
                     OnUpdateWorkOrderState(workOrderModel.WorkOrderNo, workOrderModel.TargetBatch < workOrderModel.Batch ? (int)WorkOrderStateEnum.StopProduction : (int)WorkOrderStateEnum.End);
                     listWorkOrders.RemoveAll(w => w.WorkOrderNo == WorkOrderNo);
                     OnWorkOrderBatchChange("", 0, true);
@@ -1286,8 +1286,6 @@ namespace ControllerLib.Business.Component
                     try
                     {
                         DateTime now = DateTime.Now;
-                        DateTime newMonth0101 = new DateTime(now.Year, 1, 1);
-                        DateTime newMonth0701 = new DateTime(now.Year, 7, 1);
                         // From 2 December the next year's January database is created early;
                         // before 1 July the current year's January database is created. Between 1
                         // July and 1 December nothing is done for the January database here.
