@@ -27,7 +27,7 @@ namespace ControllerDAL
         /// </summary>
         /// <param name="listOper">操作集合</param>
         /// <param name="operationlog">操作模型</param>
-        public void AddOperationLogs(System.Collections.Generic.List<OperationLog> listOper, OperationLog operationlog)
+        public void AddOperationLogs(List<OperationLog> listOper, OperationLog operationlog)
         {
             try
             {

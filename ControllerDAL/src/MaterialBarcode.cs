@@ -55,9 +55,9 @@ namespace ControllerDAL
                 }
 
                 // The cast works because count(1) returns an int.
-                int num = (int)dbo.ExecuteScalar(sql.ToString());
+                int count = (int)dbo.ExecuteScalar(sql.ToString());
 
-                if (num > 0)
+                if (count > 0)
                 {
                     return true;
                 }

@@ -36,9 +36,9 @@ namespace ControllerDAL
        /// <summary>
        /// 获取与工单号相关的密炼机工艺
        /// </summary>
-       /// <param name="WOrkOrderNo"></param>
+       /// <param name="WorkOrderNo"></param>
        /// <returns></returns>
-       public DataSet GetWorkOrderMixerProcess(string WOrkOrderNo)
+       public DataSet GetWorkOrderMixerProcess(string WorkOrderNo)
        {
            try
            {
@@ -91,13 +91,13 @@ namespace ControllerDAL
                sb.AppendLine("  on r3.FormulaGUID=r4.[GUID]  ");
                sb.AppendLine("  left join [dbo].[t_MFG_ProcessConfig] r5  ");
                sb.AppendLine("  on l.HighLowSpeedID=r5.id ");
-               if(string.IsNullOrWhiteSpace(WOrkOrderNo))
+               if(string.IsNullOrWhiteSpace(WorkOrderNo))
                {
                     sb.AppendLine("    where r3.OrderState=1 ");
                }
                else
                {
-                sb.AppendLine(string.Format("    where l.WorkOrderNo='{0}'  ",SqlEscape(WOrkOrderNo)));
+                sb.AppendLine(string.Format("    where l.WorkOrderNo='{0}'  ",SqlEscape(WorkOrderNo)));
                }
 
                sb.AppendLine("    ) p ");
