@@ -47,7 +47,7 @@ namespace ControllerLib.Business.Scales
         public event ScaleActionEventArgs OnRubberProcessEnd;
         public event MixerAlarmEventArgs OnAlarm;
 
-        private static readonly string[] Values = { "SetTemp", "ActTemp", "SetPressure", "ActPressure", "SetSpeed", "ActSpeed", "SetTime", "ActTime", "ActCurrent", "ActPower", "SetCurrent" };
+        private static readonly string[] ProcessValueNames = { "SetTemp", "ActTemp", "SetPressure", "ActPressure", "SetSpeed", "ActSpeed", "SetTime", "ActTime", "ActCurrent", "ActPower", "SetCurrent" };
         private readonly Dictionary<string, string> systemConfig;
         private readonly Dictionary<string, Hashtable> LanguageDic;
         private readonly WorkOrderProcess dboProcess = new WorkOrderProcess();
@@ -84,7 +84,7 @@ namespace ControllerLib.Business.Scales
                     else if (handle == 3) MixerValveState.FeedingDoorOpenEnough = (bool)item.Value;
                     else if (handle == 4) MixerValveState.OpenDischargeDoorEnough = (bool)item.Value;
                     else if (handle >= 21 && handle <= 31)
-                        typeof(MixerAttribute).GetProperty(Values[handle - 21]).SetValue(MixerProperty, System.Convert.ToDouble(item.Value));
+                        typeof(MixerAttribute).GetProperty(ProcessValueNames[handle - 21]).SetValue(MixerProperty, System.Convert.ToDouble(item.Value));
                     else if (handle >= 11 && handle <= 14 && Edge(item) > 0)
                     {
                         if (handle == 11) OnReceiveData?.Invoke(MixerProperty);
